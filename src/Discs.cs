@@ -93,7 +93,7 @@ namespace Velmevan.Media
 
             // In Auto mode the audio CD reader wins only when HasAudioCdTracks sees .cda files at
             // a CD drive root. Otherwise a VIDEO_TS folder is tried, then the plain file search.
-            if (kind == DiscImportKind.AudioCd || kind == DiscImportKind.Auto && HasAudioCdTracks(path))
+            if (kind == DiscImportKind.AudioCd || kind == DiscImportKind.AutoDetect && HasAudioCdTracks(path))
                 return AudioCd.ReadTable(path);
 
             // Accepts either the disc root, which holds VIDEO_TS, or the VIDEO_TS folder itself.

@@ -126,27 +126,6 @@ namespace Velmevan.Media {
 			tips.SetToolTip(videoAi, aiHint.Text); tips.SetToolTip(smooth, smoothingHint.Text);
 			loading = oldLoading;
 		}
-		/// <summary>
-		/// Waits for the retained frame count to settle. If it changes during the 900 ms wait, or
-		/// during the extra 600 ms wait used while the current job is converting, the call gives
-		/// up. Only a stable count is stored and the job checked again. A count of exactly 60
-		/// returns at once.
-		/// </summary>
-		async void CheckRetainedFrames(Job job) {
-			int count = job.RetainedFrames;
-			if (count == 60) return;
-			if (current == job && working && count < 60) smoothingHint.Text = "Checking retained frames…";
-			await Task.Delay(900);
-			if (count != job.RetainedFrames) return;
-			if (current == job && working && count < 60) {
-				await Task.Delay(600);
-				if (count != job.RetainedFrames) return;
-			}
-			job.UninterpolatedFrames = count;
-			ValidateJob(job);
-			RefreshJob(job);
-			if (current == job) LoadEditor();
-		}
 		void Edited(Job j) {
 			// A finished job loses its output path. Every edited job returns to Ready, and
 			// ValidateJob may move it to Needs settings.
@@ -252,7 +231,7 @@ namespace Velmevan.Media {
 			} else {
 				bool failed = j.State == "Failed" || j.State == "Needs settings";
 				Color color = failed ? Color.FromArgb(161, 49, 48) : (j.State == "Done" || j.State == "Converting" ? Theme.Accent : Theme.Muted);
-				TextRenderer.DrawText(g, Convert.ToString(e.Value), e.CellStyle.Font, Rectangle.Inflate(r, -(int)(10 * s), 0), color, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+				TextRenderer.DrawText(g, System.Convert.ToString(e.Value), e.CellStyle.Font, Rectangle.Inflate(r, -(int)(10 * s), 0), color, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
 			}
 			// The row rule and the focus rectangle are drawn by hand because Handled stops all
 			// default painting of the cell.

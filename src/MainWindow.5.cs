@@ -6,7 +6,7 @@
  * enabled state from the shared fields current, jobs, working, importing and trimming. The loading
  * flag is raised while controls are filled, so handlers such as TimesChanged ignore those
  * programmatic changes. previewGeneration is bumped whenever a pending still-frame render should
- * be abandoned, and frame steps queue in pendingFrameSteps until DrainFrameSteps consumes them.
+ * be abandoned, and frame steps queue in pendingFrameSteps until StepFrame consumes them.
  */
 using System;
 using System.Collections.Generic;
@@ -350,63 +350,10 @@ namespace Velmevan.Media {
                 // end". For example, with a 12.5 s file and end 12.5, End becomes 0.
                 double clampedEnd = Math.Abs(end.Value - current.Media.Duration) < .0000005 ? 0 : end.Value;
                 // Retained frames are rechecked only when a stored time actually changed.
-                if (current.Settings.Start != start.Value || current.Settings.End != clampedEnd) { current.Settings.Start = start.Value; current.Settings.End = clampedEnd; CheckRetainedFrames(current); }
+                if (current.Settings.Start != start.Value || current.Settings.End != clampedEnd) { current.Settings.Start = start.Value; current.Settings.End = clampedEnd; AnalyzeFrameCount(current); }
                 range.Start = start.Value; range.End = end.Value; range.Position = preferredPosition ?? (from.Focused ? start.Value : range.End); range.Invalidate();
             }
             Edited(current); status.Text = QueueStatus(); UpdateEffectsEditor(); UpdateActions(); SchedulePreview();
-        }
-        /// <summary>
-        /// Probes the given paths one by one and adds each as a job with the clipboard settings,
-        /// reporting progress and collecting per-file failures. While a conversion or photo
-        /// operation is running, a call cancels that operation instead of importing.
-        /// </summary>
-        async System.Threading.Tasks.Task AddFiles(string[] paths) {
-            if (importing) return;
-            if (trimming) ExitTrimming(false);
-            if (working) { CancelWork(); return; }
-            if (photoEditor.Busy) { photoEditor.CancelOperation(); return; }
-            if (paths.Length == 0) return;
-            importing = true; importCancel = new ProbeCancel(); progress.Value = 0;
-            status.Text = Velmevan.Language.Translate("file_type.file_existence");
-            start.Text = Velmevan.Language.Translate("file_type.cancel_import");
-            // started records the queue length so that jobs added by this call can be detected at
-            // the end.
-            batchHint.Text = ""; UpdateActions(); bool addedFile = false; bool addedPhoto = false; int started = jobs.Count; int selectedAdded = 0;
-            for (int i = 0; i < paths.Length; i++) {
-                if (importCancel.IsCancellationRequested) break;
-                addedFile = true;
-                // Progress counts files already finished: the third of four files (i = 2) shows
-                // 100 × 2 / 4 = 50.
-                progress.Value = (int)Math.Round(100.0 * i / Math.Max(paths.Length, 1));
-                status.Text = string.Format(Velmevan.Language.Translate("file_type.checking_file_5"), i + 1, paths.Length);
-                try {
-                    bool photo = PhotoEditorControl.IsSupported(paths[i]);
-                    // Photos are probed directly with empty trim drafts; other files go through
-                    // the cancellable asynchronous probe.
-                    Job job = photo ? new Job { Media = VelmevanNative.Probe(paths[i]), Settings = new ConversionSettings(), StartDraft = "", EndDraft = "" } : await ProbePathAsync(paths[i], importCancel.Token);
-                    job.Settings.Apply(settingsClipboard, job.Media);
-                    // Jobs added outside batch editing are flagged Explicit.
-                    job.Settings.Destination = destination.Text.Trim(); job.Settings.Explicit = !BatchEditing;
-                    if (!photo) CheckRetainedFrames(job);
-                    ValidateJob(job, true);
-                    // Only the first six paths add to selectedAdded.
-                    jobs.Add(job); if (i < 6) selectedAdded++; if (photo && job.SettingsError.Length == 0) addedPhoto = true; Edited(job);
-                } catch (OperationCanceledException) when (importCancel.IsCancellationRequested) { break;
-                } catch (Exception e) { failed.Add(Path.GetFileName(paths[i]) + ": " + e.Message); }
-            }
-            // When none of the first six paths added a job, the last Ready job is selected,
-            // provided one of the first six queued jobs is Ready.
-            if (selectedAdded == 0 && jobs.Take(6).Any(job => job.State == "Ready")) jobs.FindLast(job => job.State == "Ready").Selected = true;
-            // The workspace switches to Photos when a valid photo was added or the photo editor
-            // has pending images, otherwise to Convert.
-            UpdateRows(); LoadSelection(); workspace = addedPhoto || photoEditor.PendingCount > 0 ? MediaWorkspace.Photos : MediaWorkspace.Convert;
-            importing = false; importCancel = null; status.Text = QueueStatus(); progress.Value = 0; UpdateActions();
-            // Pending photo images are reported as the first notice.
-            if (photoEditor.PendingCount > 0) failed.Insert(0, string.Format(Velmevan.Language.Translate("file_type.media_images"), photoEditor.PendingCount));
-            if (failed.Count > 0) { ShowNotification(failed.Count + (failed.Count == 1 ? Velmevan.Language.Translate("file_type.import issue") : Velmevan.Language.Translate("file_type.import_issues")), failed[0], NotificationKind.Error, null); }
-            else if (addedFile) { ShowNotification(photoEditor.PendingCount > 0 ? string.Format(Velmevan.Language.Translate("file_type.added_media"), photoEditor.PendingCount, QueueStatus()) : QueueStatus()); }
-            // The failure list is cleared only when this import grew the queue.
-            Activate(); if (jobs.Count > started) failed.Clear();
         }
         /// <summary>
         /// Cancels any running still-frame render and queued frame steps, then restarts the preview
@@ -555,37 +502,6 @@ namespace Velmevan.Media {
             } catch (Exception e) { StopPlayback(); previewLabel.Text = e.Message; }
         }
         /// <summary>
-        /// Renders one still of the current job at the playhead, or a photo preview for image
-        /// files, and shows it in the picture box; steps adds frame steps to apply first.
-        /// </summary>
-        async System.Threading.Tasks.Task Preview(int steps = 0) {
-            try {
-                pendingFrameSteps += steps;
-                if (!BeginPreview() || !SingleSelection() || current.SettingsError.Length > 0) return;
-                // However many steps are queued, only one frame step in their direction is applied
-                // here, and the rest are dropped. For example, a count of +3 moves one frame
-                // forward.
-                if (pendingFrameSteps != 0) { TrimFrameStep(Math.Sign(pendingFrameSteps)); pendingFrameSteps = 0; }
-                previewLabel.Text = current.Media.HasVideo ? Velmevan.Language.Translate("file_type.open") : Velmevan.Language.Translate("file_type.reading");
-                bool image = PhotoEditorControl.IsSupported(current.Media.Path);
-                // The rendered bitmap is disposed by the using block, so a clone is what stays on
-                // screen.
-                using (Bitmap bitmap = image ? await photoEditor.RenderPreviewAsync(current.Settings.Copy(), 1100, previewCancel.Token) : await VelmevanNative.FrameAsync(current.Media, current.Settings, range.Position, 1100, Velmevan.Compute, previewCancel.Token)) {
-                    previewCancel.Token.ThrowIfCancellationRequested();
-                    display = (Bitmap)bitmap.Clone(); picture.Image = display; previewLabel.Text = MediaInfo.PreciseTime(range.Position) + (image ? Velmevan.Language.Translate("file_type.app_images") : current.Media.HasVideo ? Velmevan.Language.Translate("file_type.exact_frame") : Velmevan.Language.Translate("file_type.cover_preview"));
-                }
-            } catch (OperationCanceledException) when (previewCancel.IsCancellationRequested) {
-            } catch (Exception e) {
-                // An error from a render that is no longer current is not shown.
-                if (previewGeneration != frameGeneration) return;
-                picture.Image = null; display = null; previewLabel.Text = e.Message;
-            } finally {
-                // When the generation counters match, the frame state is cleared and
-                // SchedulePreview is called.
-                if (previewGeneration == frameGeneration) { frameRunning = false; frameCancel = null; SchedulePreview(); }
-            }
-        }
-        /// <summary>
         /// Enables the frame and trim-boundary buttons. Marking needs audio-only media, paused
         /// playback, or a displayed frame whose start equals the playhead to within a microsecond.
         /// </summary>
@@ -611,44 +527,14 @@ namespace Velmevan.Media {
             if (!SingleSelection() || !current.Media.HasVideo || Busy || current.IssueField == "time") return System.Threading.Tasks.Task.FromResult(0);
             if (playback.Running) SyncPreviewPosition();
             StopPlayback(); previewTimer.Stop(); pendingFrameSteps += steps;
-            // Only the first call starts DrainFrameSteps; later calls raise pendingFrameSteps and
+            // Only the first call starts StepFrame; later calls raise pendingFrameSteps and
             // get the same task back.
             if (!steppingFrames) {
                 if (previewCancel != null) previewCancel.Cancel();
                 previewGeneration++; steppingFrames = true;
-                frameStepTask = DrainFrameSteps();
+                frameStepTask = StepFrame();
             }
             return frameStepTask;
-        }
-        /// <summary>
-        /// Takes one queued step at a time, moves the playhead one frame, and renders that frame,
-        /// until the queue is empty or the selection changes.
-        /// </summary>
-        async System.Threading.Tasks.Task DrainFrameSteps() {
-            try {
-                while (SingleSelection() && pendingFrameSteps != 0) {
-                    int direction = Math.Sign(pendingFrameSteps); pendingFrameSteps -= direction; TrimFrameStep(direction);
-                    // Each step gets a new generation and cancellation source. A result whose
-                    // generation is no longer the latest is skipped, so only the newest frame
-                    // replaces the picture.
-                    int generation = ++previewGeneration; var cancel = previewCancel = new CancelJob();
-                    previewLabel.Text = Velmevan.Language.Translate("file_type.frame_exists");
-                    UpdateTrimActions();
-                    using (Bitmap bitmap = await VelmevanNative.FrameAsync(current.Media, current.Settings, range.Position, 1100, Velmevan.Compute, cancel.Token)) {
-                        cancel.Token.ThrowIfCancellationRequested();
-                        if (generation != previewGeneration) continue;
-                        display?.Dispose();
-                        display = (Bitmap)bitmap.Clone(); picture.Image = display;
-                        previewLabel.Text = MediaInfo.PreciseTime(range.Position) + Velmevan.Language.Translate("file_type.exact_frame");
-                        // displayedFrame records the exact start of the shown frame, which marking
-                        // and nudging use as the boundary. The G17 format keeps the full double
-                        // precision in the text.
-                        displayedFrame = new FrameBoundary { Start = range.Position, Url = "native:" + range.Position.ToString("G17", CultureInfo.InvariantCulture) };
-                    }
-                }
-            } catch (OperationCanceledException) { pendingFrameSteps = 0;
-            } catch (Exception e) { pendingFrameSteps = 0; previewLabel.Text = e.Message; display = null; picture.Image = null; displayedFrame = null;
-            } finally { steppingFrames = false; frameStepTask = null; SchedulePreview(); UpdateTrimActions(); }
         }
         /// <summary>
         /// Writes a new trim range into the time boxes and commits it through TimesChanged, or
@@ -664,46 +550,6 @@ namespace Velmevan.Media {
             // TimesChanged is called once with the chosen playhead.
             loading = true; from.Text = MediaInfo.PreciseTime(begin); to.Text = MediaInfo.PreciseTime(end); loading = false;
             TimesChanged(position);
-        }
-        /// <summary>
-        /// Sets the clip start or end at the playhead. For video that is not paused, the boundary
-        /// comes from the displayed frame's start time rather than the scrubber.
-        /// </summary>
-        async void MarkTrimBoundary(bool end) {
-            if (!SingleSelection()) return;
-            StopPlayback(); pendingFrameSteps = 0; previewTimer.Stop();
-            // Audio-only media and paused playback use the playhead position directly as the new
-            // boundary.
-            if (!current.Media.HasVideo || playback.Paused) {
-                CommitTrim(end ? range.Start : range.Position, end ? range.Position : range.End, range.Position);
-                return;
-            }
-            // Unpaused video with no displayed frame has no exact frame to mark, so nothing
-            // changes.
-            if (displayedFrame == null) return;
-            double begin = end ? range.Start : displayedFrame.Start;
-            double target = end ? displayedFrame.Start : displayedFrame.Start + TrimTiming.PreviewFrameDuration(current.Media);
-            double screen = end ? displayedFrame.Start : range.Position;
-            CommitTrim(begin, target, screen);
-        }
-        /// <summary>
-        /// Moves the clip start or end for the nudge buttons; audio-only clips shift by 0.5 seconds
-        /// per step.
-        /// </summary>
-        async System.Threading.Tasks.Task NudgeBoundary(bool end, int direction) {
-            if (!SingleSelection()) return;
-            StopPlayback(); pendingFrameSteps = 0; previewTimer.Stop();
-            double screenCandidate = end ? range.Start : range.End;
-            if (!current.Media.HasVideo) {
-                CommitTrim(end ? range.Start : range.End + direction * .5, end ? range.Start + direction * .5 : range.End, screenCandidate);
-                return;
-            }
-            // Video boundaries come from the displayed frame, so one frame is rendered first when
-            // none is shown; if that still gives no frame, nothing changes.
-            if (displayedFrame == null) { await Preview(); if (displayedFrame == null) return; }
-            double target = end ? displayedFrame.Start : displayedFrame.Start + TrimTiming.PreviewFrameDuration(current.Media);
-            double begin = end ? range.Start : displayedFrame.Start;
-            CommitTrim(begin, target, target);
         }
     }
 }

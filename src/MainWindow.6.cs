@@ -1,8 +1,6 @@
 /*
- * Runs the conversion queue for the main window and reports its progress. ConvertQueue marks ready
- * jobs as queued, then converts each converting job in turn while a form timer polls that job and
- * calls UpdateProgress to redraw the bar, status line and time estimate from the shared batch
- * counters and batchFraction. ShowDetails, ShowText and OpenFolder let the user inspect the
+ * Reports the conversion queue's progress for the main window. UpdateProgress redraws the bar,
+ * status line and time estimate from the shared batch counters and batchFraction. ShowDetails, ShowText and OpenFolder let the user inspect the
  * current job or open the folder where its result is or will be written.
  */
 using System;
@@ -31,41 +29,6 @@ namespace Velmevan.Media
         private static readonly string[] StrengthOptions = { "Gentle", "Strong" };
         private static readonly VideoAI[] AiModes = { VideoAI.Off, VideoAI.Enhance, VideoAI.Upscale2, VideoAI.Upscale4 };
         private static readonly int[] Rates = { 0, 30, 60 };
-
-        private async Task ConvertQueue()
-        {
-            // Both Ready and Needs settings jobs are queued, as decided by Ready.
-            foreach (var job in jobs.Where(Ready)) job.State = "Queued";
-            RefreshAll(); RefreshTransport();
-            // The counters are reset here so the "n of m" text counts only this batch.
-            completedInBatch = 0; countInBatch = jobs.Count(j => j.Converting);
-            batchCancel = new CancellationTokenSource();
-            batchTime = Stopwatch.StartNew();
-            // The Where filter is evaluated as the loop advances, so each job is checked for
-            // Converting only when it is reached.
-            foreach (var job in jobs.Where(j => j.Converting)) { current = job; job.Start(); job.Progress = 0; job.Step = "Preparing"; currentFile = job.Media.Name; RefreshJob(job);
-
-            // Awaiting the conversion keeps the UI thread free, so the timer's ticks can poll the
-            // job and redraw progress; the using block disposes the timer after each job.
-            using (var timer = new System.Windows.Forms.Timer { Interval = 8 })
-            { timer.Tick += delegate { job.Update(); UpdateProgress(); };
-              timer.Start();
-              await MediaEngine.Convert(job, s => MediaEngine.Save(s));
-              timer.Stop();
-              job.Update();
-              // Taking the larger value keeps the fraction from moving backwards on the final
-              // update.
-              batchFraction = Math.Max(batchFraction, job.Progress);
-              UpdateProgress();
-              RefreshJob(job);
-            }
-            completedInBatch++;
-            // After every job except the last, the fraction snaps to the share done, e.g. 1 of 4
-            // gives 0.25.
-            if (completedInBatch < countInBatch) batchFraction = (double)completedInBatch / countInBatch;
-            }
-            batchTime.Stop(); current = null; RefreshAll(); RefreshTransport();
-        }
 
         private static string ConversionStage(Job job)
         {
@@ -97,7 +60,7 @@ namespace Velmevan.Media
 
         private void ShowDetails()
         {
-            // current is cleared when ConvertQueue ends, so this does nothing between batches.
+            // Nothing is shown without a current job.
             if (current == null) return;
             // The real output path is shown once set, otherwise the planned one; the error
             // sections appear only when their text is non-empty.
@@ -123,6 +86,5 @@ namespace Velmevan.Media
                 }
             } catch (Exception ex) { status.Text = ex.Message; }
         }
-        private static bool Ready(Job j) { return j.State == "Ready" || j.State == "Needs settings"; }
     }
 }

@@ -26,14 +26,7 @@ namespace Velmevan.Media
 {
     internal sealed partial class MainWindow : Form
     {
-        /// <summary>
-        /// Being async void, it returns to its caller at the first await, and nothing can await it.
-        /// </summary>
-        async void ConvertAll()
-        {
-            await ConvertQueue();
-        }
-        async Task ConvertSelected()
+        async Task OpenFiles()
         {
             // Returns without showing the dialog while Busy is true.
             if (Busy)

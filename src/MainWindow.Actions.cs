@@ -4,6 +4,7 @@ namespace Velmevan.Media
 {
     partial class MainWindow
     {
+        new int DeviceDpi { get { return Theme.Dpi(this); } }
         // Both keyboard routes.
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
@@ -73,7 +74,7 @@ namespace Velmevan.Media
             }
             if (trimming && mods == Keys.None && (code == Keys.I || code == Keys.O))
             {
-                MarkTrimBoundary(code == Keys.O);
+                Run(code == Keys.O);
                 return true;
             }
             return false;

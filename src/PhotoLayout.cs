@@ -203,7 +203,7 @@ sealed class PhotoExportDialog : Form
         FullRowSelect = true,
         AccessibleName = "Projected photo sizes"
     };
-    readonly Button export = Theme.Button("Export photos", accent: true);
+    readonly Button export = Theme.Button("Export photos", true);
     readonly IList<Photo> all;
     readonly IList<Photo> selected;
     /// <summary>
@@ -333,7 +333,7 @@ sealed class PhotoExportDialog : Form
         metadata.Enabled = options.Format != 4;
         metadataNote.Text = options.Format == 4 ? "BMP does not support metadata retention." :
             options.Metadata == PhotoMetadata.Compatible ? "Compatible metadata can include GPS coordinates and other personal data." :
-            options.Metadata == PhotoMetadata.Keep ? "Keeps the capture time and its offset when present. Removes GPS and other personal data." :
+            options.Metadata == PhotoMetadata.CaptureDate ? "Keeps the capture time and its offset when present. Removes GPS and other personal data." :
             "Removes capture time, GPS and other source metadata.";
         if (options.Metadata != PhotoMetadata.Strip && !PhotoDependencies.ExifReady)
             metadataNote.Text += " One-time download · about 11 MB.";
@@ -407,7 +407,7 @@ sealed class PhotoExportDialog : Form
             Dock = DockStyle.Fill,
             ForeColor = Theme.Ink
         }, fill: true);
-        Button download = Theme.Button("Download and continue", accent: true);
+        Button download = Theme.Button("Download and continue", true);
         Button strip = Theme.Button("Strip all for this export");
         Button cancel = Theme.Button("Cancel");
         download.DialogResult = DialogResult.Yes;

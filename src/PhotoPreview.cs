@@ -14,6 +14,7 @@ namespace Velmevan.Media
 {
     sealed class PhotoPreview : Control
     {
+        new int DeviceDpi { get { return Theme.Dpi(this); } }
         /// <summary>
         /// Owned by the control: each bitmap is disposed when SetImages replaces it or when the
         /// control is disposed.

@@ -24,6 +24,7 @@ namespace Velmevan.Media
 	// previews and export.
 	internal sealed class PhotoWindow : Form
 	{
+		new int DeviceDpi { get { return Theme.Dpi(this); } }
 		/// <summary>
 		/// Export status text for a film filter that used its inversion fallback; RefreshRow and
 		/// ShowPhotoDetail compare against it exactly to add the explanation line, so any other
@@ -1232,7 +1233,7 @@ namespace Velmevan.Media
 			stop.Visible = stop.Enabled = operation != null || (needsColorHere && previewLoading);
 			var aiResult = aiResultScale != 0;
 			var comparing = aiResult || compare.Checked;
-			preview.Mode = comparing ? PhotoPreviewMode.Comparison
+			preview.Mode = comparing ? PhotoPreviewMode.Compare
 				: original.Checked ? PhotoPreviewMode.Original : PhotoPreviewMode.Edited;
 			preview.ActualSize = !aiResult && zoom.SelectedIndex == 1;
 			viewControls.Visible = !aiResult;
@@ -1645,6 +1646,7 @@ namespace Velmevan.Media
 		// One half of the Batch / This photo segmented scope switch.
 		sealed class ScopeSegment : RadioButton
 		{
+			new int DeviceDpi { get { return Theme.Dpi(this); } }
 			public ScopeSegment(string text, bool selected)
 			{
 				// Drawn as a push-button style radio segment; the two segments sit in one parent
@@ -1682,6 +1684,7 @@ namespace Velmevan.Media
 		// A rounded toggle button; a disclosure toggle also draws a chevron.
 		sealed class PreviewToggle : CheckBox
 		{
+			new int DeviceDpi { get { return Theme.Dpi(this); } }
 			readonly bool disclosure;
 
 			public PreviewToggle(string text, bool disclosure = false)

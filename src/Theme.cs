@@ -7,12 +7,14 @@
  */
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 namespace Velmevan.Media {
     static class Theme {
         public static readonly Color Ink = Color.FromArgb(28, 43, 57), Muted = Color.FromArgb(102, 118, 133), Accent = Color.FromArgb(0, 119, 108),
             Light = Color.FromArgb(239, 245, 245), Canvas = Color.FromArgb(245, 247, 249), Border = Color.FromArgb(220, 227, 232);
-        public static Button Button(string text, bool primary) {
+        public static Button Button(string text, bool primary = false) {
             // Buttons must come from this method, because Quiet casts to ActionButton.
             var button = new ActionButton(primary) {
                 Text = text, AutoSize = true, MinimumSize = new Size(90, 36), Padding = new Padding(12, 4, 12, 4), FlatStyle = FlatStyle.Flat,
@@ -35,10 +37,16 @@ namespace Velmevan.Media {
         /// <summary>
         /// UseMnemonic is off so an ampersand in text shows literally.
         /// </summary>
-        public static Label Label(string text) { return new Label { Text = text, AutoSize = true, UseMnemonic = false, ForeColor = Muted, Margin = new Padding(0, 5, 0, 5) }; }
+        /// <summary>
+        /// Control.DeviceDpi where Windows Forms has it; Mono's lacks it, and 96 stands in there.
+        /// </summary>
+        public static int Dpi(Control control) { try { return DeviceDpi(control); } catch (MissingMethodException) { return 96; } }
+        [MethodImpl(MethodImplOptions.NoInlining)] static int DeviceDpi(Control control) { return control.DeviceDpi; }
+        public static Label Label(string text = "") { return new Label { Text = text, AutoSize = true, UseMnemonic = false, ForeColor = Muted, Margin = new Padding(0, 5, 0, 5) }; }
     }
     sealed class FrameStepEventArgs : EventArgs {
         public readonly int Steps;
+        public bool Handled;
         public FrameStepEventArgs(int steps) { Steps = steps; }
     }
     sealed class RangeControl : Control {
@@ -71,6 +79,7 @@ namespace Velmevan.Media {
         /// <summary>
         /// Scale from 96-DPI layout units to device pixels; all geometry below is multiplied by it.
         /// </summary>
+        new int DeviceDpi { get { return Theme.Dpi(this); } }
         float Unit { get { return DeviceDpi / 96f; } }
         /// <summary>
         /// Maps source time onto the bottom track with a 14-unit inset on each side. At 96 DPI with
@@ -176,6 +185,76 @@ namespace Velmevan.Media {
             // Only reached for handled keys; suppressing the key press keeps it from propagating
             // further.
             e.Handled = e.SuppressKeyPress = true;
+        }
+    }
+    /// <summary>
+    /// The themed button that Theme.Button creates: a rounded fill and border in the theme colours,
+    /// and a transport glyph in place of the text when Icon is set. Quiet buttons draw no border
+    /// until hovered.
+    /// </summary>
+    sealed class ActionButton : Button {
+        readonly bool primary;
+        bool quiet, hover;
+        TransportIcon icon;
+        public ActionButton(bool primary) { this.primary = primary; SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true); }
+        public bool Quiet { get { return quiet; } set { quiet = value; Invalidate(); } }
+        public TransportIcon Icon { get { return icon; } set { icon = value; Invalidate(); } }
+        new int DeviceDpi { get { return Theme.Dpi(this); } }
+        /// <summary>
+        /// A rectangle with rounded corners; the caller disposes the path.
+        /// </summary>
+        public static GraphicsPath Rounded(RectangleF bounds, float radius) {
+            var path = new GraphicsPath();
+            float d = Math.Max(1, Math.Min(radius * 2, Math.Min(bounds.Width, bounds.Height)));
+            path.AddArc(bounds.X, bounds.Y, d, d, 180, 90);
+            path.AddArc(bounds.Right - d, bounds.Y, d, d, 270, 90);
+            path.AddArc(bounds.Right - d, bounds.Bottom - d, d, d, 0, 90);
+            path.AddArc(bounds.X, bounds.Bottom - d, d, d, 90, 90);
+            path.CloseFigure();
+            return path;
+        }
+        protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
+        protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
+        protected override void OnPaint(PaintEventArgs e) {
+            var g = e.Graphics; float unit = DeviceDpi / 96f;
+            g.Clear(Parent != null ? Parent.BackColor : Theme.Canvas);
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            Color fill = hover && Enabled && !primary ? Theme.Light : BackColor;
+            Color border = quiet && !hover ? fill : Focused && Enabled ? Theme.Accent : FlatAppearance.BorderColor;
+            using (var path = Rounded(new RectangleF(.5f, .5f, Width - 2, Height - 2), 6 * unit))
+            using (var brush = new SolidBrush(fill)) using (var pen = new Pen(border)) { g.FillPath(brush, path); g.DrawPath(pen, path); }
+            if (icon == TransportIcon.None) { TextRenderer.DrawText(g, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix); return; }
+            float size = 12 * unit, x = (Width - size) / 2f, y = (Height - size) / 2f;
+            using (var brush = new SolidBrush(ForeColor)) {
+                switch (icon) {
+                    case TransportIcon.Play: g.FillPolygon(brush, new[] { new PointF(x + size * .15f, y), new PointF(x + size, y + size / 2), new PointF(x + size * .15f, y + size) }); break;
+                    case TransportIcon.Pause: g.FillRectangle(brush, x + size * .1f, y, size * .3f, size); g.FillRectangle(brush, x + size * .6f, y, size * .3f, size); break;
+                    case TransportIcon.Stop: g.FillRectangle(brush, x + size * .1f, y + size * .1f, size * .8f, size * .8f); break;
+                    case TransportIcon.PreviousFrame: g.FillRectangle(brush, x, y, size * .2f, size); g.FillPolygon(brush, new[] { new PointF(x + size, y), new PointF(x + size * .3f, y + size / 2), new PointF(x + size, y + size) }); break;
+                    case TransportIcon.NextFrame: g.FillRectangle(brush, x + size * .8f, y, size * .2f, size); g.FillPolygon(brush, new[] { new PointF(x, y), new PointF(x + size * .7f, y + size / 2), new PointF(x, y + size) }); break;
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Hosts the still-frame picture and the player's window; it leaves its children's area
+    /// unpainted so the player's frames are not painted over.
+    /// </summary>
+    sealed class PreviewSurface : Panel {
+        protected override CreateParams CreateParams { get { var parameters = base.CreateParams; parameters.Style |= 0x02000000; return parameters; } }
+    }
+    /// <summary>
+    /// A thin progress bar in the accent colour. Value is clamped to 0..Maximum, which is 1000
+    /// unless set.
+    /// </summary>
+    sealed class AccentProgress : Control {
+        int value, maximum = 1000;
+        public AccentProgress() { DoubleBuffered = true; Height = 6; }
+        public int Maximum { get { return maximum; } set { maximum = Math.Max(1, value); Value = this.value; } }
+        public int Value { get { return value; } set { this.value = Math.Max(0, Math.Min(maximum, value)); Invalidate(); } }
+        protected override void OnPaint(PaintEventArgs e) {
+            e.Graphics.Clear(Theme.Border);
+            using (var brush = new SolidBrush(Theme.Accent)) e.Graphics.FillRectangle(brush, 0, 0, (int)((long)Width * value / maximum), Height);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Velmevan.Media
             return output.ToString();
         }
 
-        public static ToolResult Run(string tool, IEnumerable<string> args, CancellationToken token, Action<string> line, int timeoutSeconds, Action<string> diagnostic = null, string workingDirectory = null)
+        public static ToolResult Run(string tool, IEnumerable<string> args, CancellationToken token, Action<string> line = null, int timeoutSeconds = 0, Action<string> diagnostic = null, string workingDirectory = null)
         {
             token.ThrowIfCancellationRequested();
             return RunExecutable(Path.Combine(Root, tool + ".exe"), args, token, line, timeoutSeconds, diagnostic, workingDirectory);
