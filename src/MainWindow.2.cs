@@ -10,7 +10,9 @@
  */
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Velmevan.Media
@@ -260,6 +262,63 @@ namespace Velmevan.Media
         }
 
         /// <summary>
+        /// The trim view: a header row with the file name and Back, rows 1 to 3 for the surface,
+        /// transport and range that PlacePreview moves in, and the start and end fields below.
+        /// </summary>
+        private void BuildPreview()
+        {
+            previewSurface.Controls.Add(picture);
+            play.Icon = TransportIcon.Play; stopPreview.Icon = TransportIcon.Stop;
+            previousFrame.Icon = TransportIcon.PreviousFrame; nextFrame.Icon = TransportIcon.NextFrame;
+            previewLabel.Anchor = AnchorStyles.Left;
+            transport = Row(previousFrame, play, stopPreview, nextFrame, previewLabel);
+            previewWorkspace = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Visible = false, BackColor = Color.White, Padding = new Padding(8) };
+            previewWorkspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            previewWorkspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            previewWorkspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            for (int row = 0; row < 3; row++) previewWorkspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            trimFile.ForeColor = Theme.Ink; trimFile.Font = new Font(Font, FontStyle.Bold); trimFile.Margin = new Padding(8, 10, 0, 0);
+            previewWorkspace.Controls.Add(Row(back, trimFile), 0, 0);
+            trimBody = Row(LabeledField("Start", from), markStart, startEarlier, startLater, LabeledField("End", to), markEnd, endEarlier, endLater, clipLength);
+            previewWorkspace.Controls.Add(trimBody, 0, 4);
+        }
+
+        /// <summary>
+        /// The footer: the progress bar across the top, then the status, the batch hint, Stop and
+        /// Convert.
+        /// </summary>
+        private void BuildFooter()
+        {
+            TableLayoutPanel panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, Margin = new Padding(0, 6, 0, 0) };
+            panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            for (int column = 0; column < 3; column++) panel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 4));
+            panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            panel.Controls.Add(bar, 0, 0);
+            panel.SetColumnSpan(bar, 4);
+            status.Anchor = batchHint.Anchor = AnchorStyles.Left;
+            panel.Controls.Add(status, 0, 1);
+            panel.Controls.Add(batchHint, 1, 1);
+            panel.Controls.Add(cancel, 2, 1);
+            panel.Controls.Add(start, 3, 1);
+            footer = panel;
+        }
+
+        async Task ImportDroppedAsync(DragEventArgs e)
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) await AddFiles(paths);
+        }
+
+        /// <summary>
+        /// Files named on the command line join the queue once the window shows.
+        /// </summary>
+        async Task FirstShownAsync(string[] args)
+        {
+            if (args.Length > 0) await AddFiles(args.Select(Path.GetFullPath).ToArray());
+            else add.Focus();
+        }
+
+        /// <summary>
         /// Each call attaches a new set of handlers, so registering the same control twice would
         /// handle each drop twice.
         /// </summary>
@@ -278,15 +337,15 @@ namespace Velmevan.Media
                 // dropping.
                 if (Busy) return;
                 // A null file list becomes an empty array and falls through to the queue import.
-                // If even one dropped path is a readable image, the whole drop, including any
-                // non-image files, goes to the photo editor and the queue import is skipped.
+                // If even one dropped path is a photo, the whole drop is read as AddFiles reads it:
+                // photos join the photo list and any other files the queue.
                 if (e.Data.GetDataPresent(DataFormats.FileDrop)
-                    && (e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]).Any(PhotoEditor.ReadableImage))
+                    && (e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]).Any(Photos.IsPhoto))
                 {
                     // The photo tab is selected before the files open, so the user sees the editor
                     // while they load.
                     if (tabs.SelectedIndex != 1) tabs.SelectedIndex = 1;
-                    await photoEditor.OpenAsync((string[])e.Data.GetData(DataFormats.FileDrop));
+                    await AddFiles((string[])e.Data.GetData(DataFormats.FileDrop));
                     return;
                 }
                 // Everything else is passed on as the raw event arguments, and the queue import

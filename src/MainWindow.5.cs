@@ -480,6 +480,15 @@ namespace Velmevan.Media {
             catch (Exception e) { status.Text = e.Message; }
         }
         /// <summary>
+        /// Runs once per SchedulePreview: resumes playback after a seek unless the marker is still
+        /// being dragged, otherwise renders the still frame at the playhead.
+        /// </summary>
+        async System.Threading.Tasks.Task RenderPreview() {
+            previewTimer.Stop();
+            if (resumeAfterSeek && !range.DraggingPreview) PlayPreview();
+            else await Preview(0);
+        }
+        /// <summary>
         /// Starts live playback of the current job from the playhead, cancelling any still-frame
         /// render first.
         /// </summary>
