@@ -65,15 +65,16 @@ namespace Velmevan.Media
             picture.Click += delegate { range.Focus(); };
             previewSurface.Click += delegate { range.Focus(); };
             previewSurface.SizeChanged += delegate { playback.Resize(previewSurface); };
-            // The frame and trim buttons reuse the keyboard path through HandleTrimKey with a key
-            // combination, then await any frame step it started so the click handler ends with the
-            // step.
-            previousFrame.Click += async delegate { if (HandleTrimKey(Keys.Left | Keys.Shift) && frameStepTask != null) await frameStepTask; };
-            nextFrame.Click += async delegate { if (HandleTrimKey(Keys.Right | Keys.Shift) && frameStepTask != null) await frameStepTask; };
-            startEarlier.Click += async delegate { if (HandleTrimKey(Keys.I | Keys.Control) && frameStepTask != null) await frameStepTask; };
-            startLater.Click += async delegate { if (HandleTrimKey(Keys.I | Keys.Control | Keys.Shift) && frameStepTask != null) await frameStepTask; };
-            endEarlier.Click += async delegate { if (HandleTrimKey(Keys.O | Keys.Control) && frameStepTask != null) await frameStepTask; };
-            endLater.Click += async delegate { if (HandleTrimKey(Keys.O | Keys.Control | Keys.Shift) && frameStepTask != null) await frameStepTask; };
+            // The frame buttons reuse the keyboard path through HandleTrimKey with the arrow key,
+            // then await any frame step it started so the click handler ends with the step; the
+            // boundary buttons go to Run and Step as the I and O keys do.
+            previousFrame.Click += async delegate { if (HandleTrimKey(Keys.Left) && frameStepTask != null) await frameStepTask; };
+            nextFrame.Click += async delegate { if (HandleTrimKey(Keys.Right) && frameStepTask != null) await frameStepTask; };
+            startEarlier.Click += async delegate { await Step(false, -1); };
+            startLater.Click += async delegate { await Step(false, 1); };
+            endEarlier.Click += async delegate { await Step(true, -1); };
+            endLater.Click += async delegate { await Step(true, 1); };
+            markStart.Click += delegate { Run(false); }; markEnd.Click += delegate { Run(true); };
             playbackTimer.Tick += delegate { UpdatePlayback(); };
             trim.Click += delegate { SetTrimMode(true); };
             back.Click += delegate { SetTrimMode(false); };
