@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -9,8 +10,25 @@ namespace Velmevan.Media.Tests
         [Fact]
         public void FailingToolGivesItsMessage()
         {
-            var error = Assert.Throws<ToolException>(() => Tools.Run("ffprobe", new[] { "-v", "error", "-i", Path.Combine(Path.GetTempPath(), "missing-" + System.Guid.NewGuid() + ".mp4") }, CancellationToken.None));
-            Assert.Contains("No such file", error.Details);
+            var error = Assert.Throws<ToolException>(() => Tools.Run("ffprobe", new[] { "-v", "error", "-i", Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid() + ".mp4") }, CancellationToken.None));
+            Assert.Equal("A source file or a file it refers to could not be found.", error.Message);
+        }
+
+        [Fact]
+        public void SetupIsReadyOnlyWithEveryToolFile()
+        {
+            Assert.True(DependencySetup.Ready(AppDomain.CurrentDomain.BaseDirectory));
+            using (var media = new TestMedia())
+            {
+                foreach (var name in DependencySetup.Files)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(media.Path(name)));
+                    File.WriteAllText(media.Path(name), "");
+                }
+                Assert.True(DependencySetup.Ready(media.Folder));
+                File.Delete(media.Path("disc-tools/zlib1.dll"));
+                Assert.False(DependencySetup.Ready(media.Folder));
+            }
         }
     }
 }
