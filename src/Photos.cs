@@ -78,15 +78,15 @@ internal static class Photos {
  /// turn missing or wrong-typed values into empty collections, 0 (Int) or an empty string (Str), so
  /// absent keys never throw.
  /// </summary>
- static Dictionary<string, object> Dict(object value) { return value as Dictionary<string, object> ?? new Dictionary<string, object>(); }
- static object Get(Dictionary<string, object> values, string key) { object value; return values.TryGetValue(key, out value) ? value : null; }
- static int Int(Dictionary<string, object> values, string key) { return Convert.ToInt32(Get(values, key)); }
- static string Str(Dictionary<string, object> values, string key) { return Convert.ToString(Get(values, key)); }
- static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> values, string key) { return (Get(values, key) as object[] ?? new object[0]).Select(Dict); }
+ internal static Dictionary<string, object> Dict(object value) { return value as Dictionary<string, object> ?? new Dictionary<string, object>(); }
+ internal static object Get(Dictionary<string, object> values, string key) { object value; return values.TryGetValue(key, out value) ? value : null; }
+ internal static int Int(Dictionary<string, object> values, string key) { return Convert.ToInt32(Get(values, key)); }
+ internal static string Str(Dictionary<string, object> values, string key) { return Convert.ToString(Get(values, key)); }
+ internal static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> values, string key) { return (Get(values, key) as object[] ?? new object[0]).Select(Dict); }
  /// <summary>
  /// True only when the stream's disposition.default is 1.
  /// </summary>
- static bool Default(Dictionary<string, object> values) { return Int(Dict(Get(values, "disposition")), "default") == 1; }
+ internal static bool Default(Dictionary<string, object> values) { return Int(Dict(Get(values, "disposition")), "default") == 1; }
 
  /// <summary>
  /// For PQ or HLG transfers it linearizes, fills unknown primaries or matrix with BT.2020,
@@ -112,7 +112,7 @@ internal static class Photos {
  /// mirroring. Otherwise each negative diagonal entry becomes a flip. When the matrix cannot be
  /// parsed, it falls back to the rotation field, e.g. -90 gives "transpose=clock,".
  /// </summary>
- static string DisplayTransform(Dictionary<string, object> item) {
+ internal static string DisplayTransform(Dictionary<string, object> item) {
   Dictionary<string, object> data = Items(item, "side_data_list").FirstOrDefault(d => Str(d, "side_data_type") == "Display Matrix");
   if (data == null) return "";
   // Only lines with a colon are kept, and the text up to the first colon is dropped, so only the
