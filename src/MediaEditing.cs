@@ -21,7 +21,7 @@ public const int MaximumParts = 1000;
 /// the duration; for example 30000000 against 60 seconds gives 0.5. The value is capped at .999, so
 /// 1 is reported only after the file is published.
 /// </summary>
-private static void Report(string line, double duration, Action<double> progress) {
+internal static void Report(string line, double duration, Action<double> progress) {
 if (progress == null || !line.StartsWith("out_time_us=", StringComparison.Ordinal)) return;
 double value;
 if (double.TryParse(line.Substring(12), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
