@@ -279,7 +279,14 @@ namespace Velmevan.Media
             for (int row = 0; row < 3; row++) previewWorkspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             trimFile.ForeColor = Theme.Ink; trimFile.Font = new Font(Font, FontStyle.Bold); trimFile.Margin = new Padding(8, 10, 0, 0);
             previewWorkspace.Controls.Add(Row(back, trimFile), 0, 0);
-            trimBody = Row(LabeledField("Start", from), markStart, startEarlier, startLater, LabeledField("End", to), markEnd, endEarlier, endLater, clipLength);
+            TableLayoutPanel body = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 6 };
+            Label startLabel = Theme.Label("Start"), endLabel = Theme.Label("End");
+            startLabel.ForeColor = endLabel.ForeColor = Theme.Ink; startLabel.Font = endLabel.Font = new Font(Font, FontStyle.Bold);
+            startLabel.Anchor = endLabel.Anchor = from.Anchor = to.Anchor = clipLength.Anchor = AnchorStyles.Left; from.Width = to.Width = 150;
+            // Filled row by row: the start time and its buttons with the clip length, then the end.
+            body.Controls.AddRange(new Control[] { startLabel, from, markStart, startEarlier, startLater, clipLength, endLabel, to, markEnd, endEarlier, endLater });
+            from.AccessibleName = startLabel.Text; to.AccessibleName = endLabel.Text;
+            trimBody = body;
             previewWorkspace.Controls.Add(trimBody, 0, 4);
         }
 

@@ -29,6 +29,7 @@ namespace Velmevan.Media
         /// </summary>
         const int WM_SYSCOMMAND = 0x0112;
         const int SC_CLOSE = 0xF060;
+        bool closeDeclined;
 
         /// <summary>
         /// Handlers here share the fields current, jobs, working, importing, trimming and loading,
@@ -117,7 +118,8 @@ namespace Velmevan.Media
                 LoadSelection(); status.Text = QueueStatus();
             };
 
-            grid.SelectionChanged += delegate { if (!loading) LoadSelection(); };
+            // Mono clears the selection while the closing window disposes the grid.
+            grid.SelectionChanged += delegate { if (!loading && !Disposing) LoadSelection(); };
             grid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && !working && !importing) { scope.SelectedIndex = 1; format.Focus(); } };
             grid.CellMouseDown += delegate(object sender, DataGridViewCellMouseEventArgs e)
             {
@@ -311,6 +313,8 @@ namespace Velmevan.Media
             pulse.Tick += delegate { if (working) UpdateProgress(); };
             FormClosing += delegate(object sender, FormClosingEventArgs e)
             {
+                // Mono sends WM_CLOSE after a close request even when the prompt was declined.
+                if (closeDeclined && e.CloseReason == CloseReason.UserClosing) { closeDeclined = false; e.Cancel = true; return; }
                 // A close while busy is cancelled and turned into a stop request; closing is set
                 // so the OperationChanged handler above can close the form once work ends.
                 if (Busy) { e.Cancel = true; closing = true; if (batchCancel != null) batchCancel.Cancel(); if (importCancel != null) importCancel.Cancel(); if (photoEditor.Busy) photoEditor.StopOperation(); status.Text = "Stopping before closing…"; return; }
@@ -425,9 +429,9 @@ namespace Velmevan.Media
                     question += "\r\n\r\nThe current queue and its edits will be cleared.";
                 if (Busy)
                     question += "\r\n\r\nAny conversion, export or import still running will stop.";
-                if (MessageBox.Show(this, question, "Confirm exit", MessageBoxButtons.YesNo,
-                    MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-                    return;
+                closeDeclined = MessageBox.Show(this, question, "Confirm exit", MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes;
+                if (closeDeclined) return;
             }
             base.WndProc(ref message);
         }

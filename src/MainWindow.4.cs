@@ -196,6 +196,8 @@ namespace Velmevan.Media {
 			if (!ReferenceEquals(previewSurface.Parent, destination)) {
 				destination.SuspendLayout(); destination.Controls.Add(previewSurface, 0, first); destination.Controls.Add(transport, 0, first + 1); destination.Controls.Add(range, 0, first + 2); destination.ResumeLayout(true);
 			}
+			// Mono keeps hidden controls in their cells, so the prompt and the surface never share one.
+			if (!trimming) { compactPreview.SetCellPosition(noPreview, new TableLayoutPanelCellPosition(0, single ? 3 : 0)); compactPreview.SetCellPosition(previewSurface, new TableLayoutPanelCellPosition(0, single ? 0 : 3)); }
 			noPreview.Visible = !single; previewSurface.Visible = transport.Visible = range.Visible = single;
 			previousFrame.Visible = nextFrame.Visible = trimming && current != null && current.Media.HasVideo;
 		}
