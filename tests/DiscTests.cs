@@ -15,7 +15,7 @@ namespace Velmevan.Media.Tests
         MediaClip Clip(string path, bool mute = false)
         {
             var info = MediaInfo.Probe(path, CancellationToken.None);
-            return new MediaClip(new Job { Media = info, Settings = new ConversionSettings { AudioIndex = info.DefaultAudio, Mute = mute } });
+            return new MediaClip(new Job { Media = info, Settings = new ConversionSettings { Format = info.HasVideo ? "MP4" : "MP3", AudioIndex = info.DefaultAudio, Mute = mute } });
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace Velmevan.Media.Tests
             Assert.Contains("Add or select files", error.Message);
             error = Assert.Throws<ArgumentException>(() => Discs.Create(new[] { Clip(tone) }, 2, true, Discs.DVD, folder, CancellationToken.None, null));
             Assert.Contains("needs video", error.Message);
-            error = Assert.Throws<ArgumentException>(() => Discs.Create(new[] { Clip(tone, true) }, 1, true, Discs.CD, folder, CancellationToken.None, null));
+            error = Assert.Throws<ArgumentException>(() => Discs.Create(new[] { Clip(media.Video(), true) }, 1, true, Discs.CD, folder, CancellationToken.None, null));
             Assert.Contains("enabled audio track", error.Message);
             var hour = Clip(media.Make("hour.wav", "-f lavfi -i anullsrc=r=1000:cl=mono -t 2400 -c:a pcm_u8"));
             error = Assert.Throws<ArgumentException>(() => Discs.Create(new[] { hour, hour }, 1, true, Discs.CD, folder, CancellationToken.None, null));
