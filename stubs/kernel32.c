@@ -1,6 +1,6 @@
 /*
  * Stands in for Windows' kernel32.dll on Linux: Mono loads it as libkernel32.so from beside the
- * program for PhotoInference's [DllImport("kernel32")] calls. LoadLibraryEx(W) takes a UTF-16 path
+ * program for PhotoInference's [DllImport("kernel32")] calls. LoadLibraryExW takes a UTF-16 path
  * and dlopens it, GetProcAddress is dlsym and FreeLibrary is dlclose. Linux's ONNX Runtime takes
  * CreateSession's model path (OrtApi slot 7) as UTF-8 where Windows takes UTF-16, so for
  * "OrtGetApiBase" it hands out an API base whose table has a CreateSession that converts the path.
@@ -73,7 +73,6 @@ void *LoadLibraryExW(const uint16_t *file, void *reserved, uint32_t flags)
     return library;
 }
 
-void *LoadLibraryEx(const uint16_t *file, void *reserved, uint32_t flags) { return LoadLibraryExW(file, reserved, flags); }
 
 void *GetProcAddress(void *library, const char *name)
 {
