@@ -57,6 +57,8 @@ namespace Velmevan.Media.Tests
             near(137, 137, 137, filtered(PhotoFilterKind.BlackAndWhiteFilm, null));
             near(51, 128, 128, filtered(PhotoFilterKind.ColorFilm, Color.FromArgb(250, 200, 100)));
             near(255, 200, 100, render(new PhotoEdits { Exposure = 1 }));
+            near(243, 200, 100, render(new PhotoEdits { Exposure = 1, HighlightSoftening = 100 }));
+            near(200, 100, 50, render(new PhotoEdits { Sharpening = 50 }));
             near(118, 118, 118, render(new PhotoEdits { Saturation = -100 }));
             near(255, 72, 0, render(new PhotoEdits { Contrast = 100 }));
         }
