@@ -223,7 +223,9 @@ namespace Velmevan.Media {
             Color border = quiet && !hover ? fill : Focused && Enabled ? Theme.Accent : FlatAppearance.BorderColor;
             using (var path = Rounded(new RectangleF(.5f, .5f, Width - 2, Height - 2), 6 * unit))
             using (var brush = new SolidBrush(fill)) using (var pen = new Pen(border)) { g.FillPath(brush, path); g.DrawPath(pen, path); }
-            if (icon == TransportIcon.None) { TextRenderer.DrawText(g, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix); return; }
+            // An ampersand before a letter marks the access key and is hidden; one before a space shows.
+            var prefix = UseMnemonic && !Text.Contains("& ") ? TextFormatFlags.HidePrefix : TextFormatFlags.NoPrefix;
+            if (icon == TransportIcon.None) { TextRenderer.DrawText(g, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | prefix); return; }
             float size = 12 * unit, x = (Width - size) / 2f, y = (Height - size) / 2f;
             using (var brush = new SolidBrush(ForeColor)) {
                 switch (icon) {
