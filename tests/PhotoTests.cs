@@ -46,7 +46,7 @@ namespace Velmevan.Media.Tests
         [Fact]
         public void RenderAppliesEachFilterAndAdjustment()
         {
-            var photo = Read("tone.png", "color=c=0xC86432:s=32x32");
+            var photo = Read("tone.png", "color=c=0xC86432:s=32x32,format=rgb24");
             Func<PhotoEdits, Color> render = edits => { string output = media.Path(Guid.NewGuid() + ".png"); Photos.Render(photo, edits, output, None); return Pixel(output); };
             Func<PhotoFilterKind, Color?, Color> filtered = (kind, sample) => render(new PhotoEdits { Filter = new PhotoFilter(kind, sample) });
             Action<int, int, int, Color> near = (r, g, b, c) => Assert.True(Math.Abs(c.R - r) <= 2 && Math.Abs(c.G - g) <= 2 && Math.Abs(c.B - b) <= 2, c.ToString());
