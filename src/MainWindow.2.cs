@@ -283,8 +283,10 @@ namespace Velmevan.Media
             Label startLabel = Theme.Label("Start"), endLabel = Theme.Label("End");
             startLabel.ForeColor = endLabel.ForeColor = Theme.Ink; startLabel.Font = endLabel.Font = new Font(Font, FontStyle.Bold);
             startLabel.Anchor = endLabel.Anchor = from.Anchor = to.Anchor = clipLength.Anchor = AnchorStyles.Left; from.Width = to.Width = 150;
-            // Filled row by row: the start time and its buttons with the clip length, then the end.
-            body.Controls.AddRange(new Control[] { startLabel, from, markStart, startEarlier, startLater, clipLength, endLabel, to, markEnd, endEarlier, endLater });
+            // Each control in its own cell, row by row: the start time and its buttons with the clip
+            // length, then the end. A hidden control leaves its cell empty and nothing moves.
+            Control[] cells = { startLabel, from, markStart, startEarlier, startLater, clipLength, endLabel, to, markEnd, endEarlier, endLater };
+            for (int cell = 0; cell < cells.Length; cell++) body.Controls.Add(cells[cell], cell % 6, cell / 6);
             from.AccessibleName = startLabel.Text; to.AccessibleName = endLabel.Text;
             trimBody = body;
             previewWorkspace.Controls.Add(trimBody, 0, 4);

@@ -145,10 +145,15 @@ namespace Velmevan.Media.Tests
             {
                 var job = Get<List<Job>>(window, "jobs")[0];
                 var from = Get<TextBox>(window, "from");
+                Click(window, "trim");
                 from.Text = "soon";
                 Assert.Equal("Needs settings", job.State);
                 Assert.Equal(job.SettingsError, Get<ErrorProvider>(window, "errors").GetError(from));
                 Assert.False(Get<Button>(window, "start").Enabled);
+                // The error leaves the trim fields in their cells: the clip length ends the start row.
+                var length = Get<Label>(window, "clipLength");
+                Assert.Equal(new TableLayoutPanelCellPosition(5, 0), ((TableLayoutPanel)length.Parent).GetPositionFromControl(length));
+                Assert.Equal(new TableLayoutPanelCellPosition(4, 1), ((TableLayoutPanel)length.Parent).GetPositionFromControl(Get<Button>(window, "endLater")));
                 await Task.Yield();
             }, media.Video());
         }
