@@ -471,9 +471,11 @@ namespace Velmevan.Media
 				fieldDefaults[index].LinkClicked += delegate
 				{
 					// Clearing the flag makes the photo follow the batch value for this field
-					// again; the stored override value stays in Overrides.
+					// again; the stored override value stays in Overrides. The focus moves to the
+					// value first, as LoadEdits turns this link into plain text.
 					if (operation != null || Current == null || !single.Checked) return;
 					Current.HasOverride[field] = false;
+					values[field].Focus();
 					LoadEdits();
 				};
 			}

@@ -54,7 +54,7 @@ namespace Velmevan.Media.Tests
             Assert.True(result.Task.Wait(TimeSpan.FromMinutes(2)) && closed.Wait(TimeSpan.FromMinutes(1)), "The window did not close.");
             if (result.Task.Result != null) throw new Exception(result.Task.Result.Message, result.Task.Result);
         }
-        static T Get<T>(MainWindow window, string name) { return (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
+        static T Get<T>(Form window, string name) { return (T)window.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
         static void Click(MainWindow window, string button) { Get<Button>(window, button).PerformClick(); }
         static async Task Until(Func<bool> done)
         {
@@ -156,6 +156,27 @@ namespace Velmevan.Media.Tests
                 Assert.Equal(new TableLayoutPanelCellPosition(4, 1), ((TableLayoutPanel)length.Parent).GetPositionFromControl(Get<Button>(window, "endLater")));
                 await Task.Yield();
             }, media.Video());
+        }
+
+        [Fact]
+        public void ResetToBatchFollowsTheBatchAndHandsTheFocusToTheValue()
+        {
+            OnWindow(async window =>
+            {
+                var editor = Get<PhotoWindow>(window, "photoEditor");
+                Get<TabControl>(window, "tabs").SelectedIndex = 1;
+                await Until(() => !editor.Busy);
+                Get<RadioButton>(editor, "single").Checked = true;
+                var contrast = Get<NumericUpDown[]>(editor, "values")[1];
+                var link = Get<LinkLabel[]>(editor, "fieldDefaults")[1];
+                contrast.Value = 30;
+                link.Focus();
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                Assert.Equal(0, contrast.Value);
+                // The link turns into plain text, which Mono's LinkLabel cannot do while it has the focus.
+                Assert.True(contrast.Focused);
+                await Task.Yield();
+            }, media.Make("a.png", "-f lavfi -i testsrc=size=64x48 -frames:v 1"), media.Make("b.png", "-f lavfi -i testsrc=size=64x48 -frames:v 1"));
         }
 
         [Fact]
