@@ -59,7 +59,7 @@ namespace Velmevan.Media {
             var item = ForMedia(hasVideo);
             item.Format = settings.Format;
             item.Quality = settings.Quality;
-            if (!string.IsNullOrWhiteSpace(settings.Destination) || settings.Destination.Length == 0) item.Destination = settings.Destination;
+            if (!string.IsNullOrWhiteSpace(settings.Destination) || settings.Destination == "") item.Destination = settings.Destination;
             if (hasVideo) Video = item;
             else Audio = item;
         }

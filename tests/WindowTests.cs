@@ -136,6 +136,10 @@ namespace Velmevan.Media.Tests
                 Assert.Equal("MKV", Get<List<Job>>(window, "jobs")[0].Settings.Format);
                 await Task.Yield();
             }, first);
+            // Settings with no destination keep the remembered folder.
+            var preferences = new Preferences { Video = new Preferences.Batch { Format = "MKV", Destination = media.Folder } };
+            preferences.Remember(true, new ConversionSettings { Format = "MOV", Destination = null });
+            Assert.Equal(media.Folder, preferences.Video.Destination);
         }
 
         [Fact]
