@@ -210,7 +210,7 @@ namespace Velmevan.Media
                 if (!int.TryParse(args[3], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out strength)
                     || strength < 1 || strength > 100 || (args[4] != "gpu" && args[4] != "cpu")) return 2;
                 var gpu = args[4] == "gpu";
-                using (var source = new Bitmap(args[1]))
+                using (var source = Photos.LoadBitmap(args[1]))
                 {
                     var chroma = Predict(source, runtimePath, modelPath, Side, 3, gpu);
                     var modelSide = Side;

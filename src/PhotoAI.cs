@@ -80,11 +80,11 @@ namespace Velmevan.Media
                 bool gpu = args[4] == "gpu";
                 int scale = int.Parse(args[3]);
                 var strength = args[5] == "gentle" ? PhotoEnhanceStrength.Gentle : PhotoEnhanceStrength.Strong;
-                // Scale 1 opens the file with the Bitmap constructor, while other scales go
-                // through Photos.LoadBitmap. The inference session, source and result are disposed
-                // whether the save succeeds or throws.
+                // Photos.LoadBitmap copies the source and leaves its file free, so the result can
+                // be saved over it. The inference session, source and result are disposed whether
+                // the save succeeds or throws.
                 using (var runtime = new PhotoInference(folder, gpu))
-                using (var source = scale == 1 ? new Bitmap(args[1]) : Photos.LoadBitmap(args[1]))
+                using (var source = Photos.LoadBitmap(args[1]))
                 using (var result = ProcessPhoto(source, scale, strength, runtime, gpu))
                     result.Save(args[2], ImageFormat.Png);
                 return 0;
