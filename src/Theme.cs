@@ -133,7 +133,7 @@ namespace Velmevan.Media {
             drag = e.Y < 48 * Unit ? 3 : Math.Abs(e.X - X(Start)) <= Math.Abs(e.X - X(End)) ? 1 : 2;
             MoveTo(e.X);
         }
-        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (Capture) MoveTo(e.X); }
+        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (Capture && drag != 0) MoveTo(e.X); }
         protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); Capture = false; }
         /// <summary>
         /// Runs both on mouse-up and on lost capture; drag is cleared before PreviewDragEnded
