@@ -12,6 +12,7 @@ namespace Velmevan.Media
 	{
 		const string MixedText = "Various values";
 		public bool Mixed { get; private set; }
+		bool valueChanged;
 		
 		public void ShowValue(decimal value, bool mixed)
 		{
@@ -43,11 +44,18 @@ namespace Velmevan.Media
 			}
 			bool wasMixed = Mixed;
 			Mixed = false;
+			valueChanged = false;
 			base.ValidateEditText();
 			// Leaving mixed state counts as a change even when Value equals the number held
-			// before.
-			if (wasMixed)
+			// before; a new number has already raised it.
+			if (wasMixed && !valueChanged)
 				this.OnValueChanged(EventArgs.Empty);
+		}
+		
+		protected override void OnValueChanged(EventArgs e)
+		{
+			valueChanged = true;
+			base.OnValueChanged(e);
 		}
 		
 		public override void UpButton()
