@@ -137,7 +137,9 @@ namespace Velmevan.Media
             var heading = Theme.Label(title);
             heading.ForeColor = Theme.Ink;
             // Uses a bold copy of the form's current font.
-            heading.Font = new Font(Font, FontStyle.Bold);
+            var bold = new Font(Font, FontStyle.Bold);
+            heading.Font = bold;
+            heading.Disposed += delegate { bold.Dispose(); };
             heading.Margin = new Padding(0, 8, 0, 4);
             var body = Theme.Label(text);
             body.ForeColor = Theme.Ink;
