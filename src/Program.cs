@@ -79,7 +79,8 @@ namespace Velmevan.Media {
         private static bool FallbackColorReady => File.Exists(Path.Combine(FallbackColorFolder, FallbackColorModel));
         /// <summary>
         /// Colorizing needs only the primary model, while ColorModelsCurrent also requires the
-        /// fallback model, which PrepareColor fetches only when update is true.
+        /// fallback model, which PrepareColor fetches along with a missing primary model or when
+        /// update is true.
         /// </summary>
         internal static bool ColorReady => RuntimeReady && PrimaryColorReady;
         internal static bool ColorModelsCurrent => ColorReady && FallbackColorReady;
