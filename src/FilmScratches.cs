@@ -324,10 +324,10 @@ internal sealed class FilmScratches
         int index=band*width+x;
         // A ridge found at the same column in either neighbour is not drifting.
         if(before.Ridges[index]==ridge || after.Ridges[index]==ridge)return false;
-        for(int before1=1;before1<=2;before1++)
-            for(int after1=1;after1<=2;after1++)
-                if((before.Ridges[index-before1]==ridge&&after.Ridges[index+after1]==ridge)
-                    ||(before.Ridges[index+before1]==ridge&&after.Ridges[index-after1]==ridge))return true;
+        for(int beforeShift=1;beforeShift<=2;beforeShift++)
+            for(int afterShift=1;afterShift<=2;afterShift++)
+                if((before.Ridges[index-beforeShift]==ridge&&after.Ridges[index+afterShift]==ridge)
+                    ||(before.Ridges[index+beforeShift]==ridge&&after.Ridges[index-afterShift]==ridge))return true;
         return false;
     }
     private bool FollowsScene(Frame current,Frame neighbor,int band,int x,sbyte ridge)
