@@ -186,20 +186,20 @@ StringBuilder filter = new StringBuilder();
 string size = settings.VideoOutput ? Converter.Scale(clips[0].Media, settings, false).Split(new[]{"scale="},StringSplitOptions.None).Last().Split(',')[0] : "";
 string[] box = size.Split(':');
 for (int i=0;i<clips.Count;i++) {
-var ci = clips[i]; string n = i.ToString(CultureInfo.InvariantCulture);
+var clip = clips[i]; string n = i.ToString(CultureInfo.InvariantCulture);
 if (settings.VideoOutput) {
- ConversionSettings vs = new ConversionSettings{Resolution="Custom", Width=int.Parse(box[0],CultureInfo.InvariantCulture), Height=int.Parse(box[1],CultureInfo.InvariantCulture)};
+ ConversionSettings fitSettings = new ConversionSettings{Resolution="Custom", Width=int.Parse(box[0],CultureInfo.InvariantCulture), Height=int.Parse(box[1],CultureInfo.InvariantCulture)};
  // Each clip is scaled to fit the box, padded centred with black, and set to 30 fps, yuv420p and
  // zero-based timestamps so concat accepts the segments.
- filter.Append("[").Append(n).Append(":").Append(ci.Media.VideoIndex).Append("]").Append(Converter.Scale(ci.Media,vs,false))
+ filter.Append("[").Append(n).Append(":").Append(clip.Media.VideoIndex).Append("]").Append(Converter.Scale(clip.Media,fitSettings,false))
  .Append(",pad=").Append(size).Append(":(ow-iw)/2:(oh-ih)/2:black")
  .Append(",fps=30,format=yuv420p,settb=AVTB,setpts=PTS-STARTPTS[v").Append(n).Append("];");
 }
 if (audio) {
  // apad lengthens the audio and atrim cuts it to the clip's duration, so each audio segment
  // matches its picture segment.
- if (ci.Media.Audio.Count > 0 && !ci.Settings.Mute) filter.Append("[").Append(n).Append(":").Append(ci.Settings.AudioIndex).Append("]aresample=48000,aformat=sample_fmts=fltp:channel_layouts=stereo,apad,atrim=duration=").Append(Tools.Number(ci.Settings.Duration(ci.Media))).Append(",asetpts=PTS-STARTPTS[a").Append(n).Append("];");
- else filter.Append("anullsrc=r=48000:cl=stereo,atrim=duration=").Append(Tools.Number(ci.Settings.Duration(ci.Media))).Append(",asetpts=PTS-STARTPTS[a").Append(n).Append("];");
+ if (clip.Media.Audio.Count > 0 && !clip.Settings.Mute) filter.Append("[").Append(n).Append(":").Append(clip.Settings.AudioIndex).Append("]aresample=48000,aformat=sample_fmts=fltp:channel_layouts=stereo,apad,atrim=duration=").Append(Tools.Number(clip.Settings.Duration(clip.Media))).Append(",asetpts=PTS-STARTPTS[a").Append(n).Append("];");
+ else filter.Append("anullsrc=r=48000:cl=stereo,atrim=duration=").Append(Tools.Number(clip.Settings.Duration(clip.Media))).Append(",asetpts=PTS-STARTPTS[a").Append(n).Append("];");
 }
 }
 // Concat takes its inputs per segment in order, as [v0][a0][v1][a1].
