@@ -11,16 +11,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Xml.Linq;
-using System.Web.Script.Serialization;
 
 namespace Velmevan.Media
 {

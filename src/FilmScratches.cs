@@ -8,14 +8,8 @@
  * first, then probes ever wider time windows until Find can answer, all under one lock.
  */
 using System;
-using System.IO;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Globalization;
 using System.Linq;
 namespace Velmevan.Media
