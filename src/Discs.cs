@@ -394,9 +394,9 @@ namespace Velmevan.Media
             // Video bits per second that fill 92% of the disc after a 224,000 b/s allowance,
             // capped at 8,000,000. For 7200 s on DVD: 4.7e9 * 0.92 * 8 / 7200 - 224000 ≈
             // 4,580,444. For 3600 s the result is about 9.38 million, so the cap applies.
-            int kilobits = (int)Math.Min(8e6, capacity * 0.92 * 8 / Math.Max(1, seconds) - 224000);
+            int bitsPerSecond = (int)Math.Min(8e6, capacity * 0.92 * 8 / Math.Max(1, seconds) - 224000);
             // Below 1,000,000 b/s the DVD build is refused before any encoding starts.
-            if (kind == 2 && kilobits < 1000000) throw new ArgumentException("These clips are too long for this DVD. Choose a larger disc or shorten the selection.");
+            if (kind == 2 && bitsPerSecond < 1000000) throw new ArgumentException("These clips are too long for this DVD. Choose a larger disc or shorten the selection.");
             Directory.CreateDirectory(folder);
             string work = Path.Combine(folder, ".velmevan-disc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
@@ -432,7 +432,7 @@ namespace Velmevan.Media
                         // scaling chain runs.
                         if (clip.Media.Hdr) scale = "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709," +
                             "tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,format=yuv420p," + scale;
-                        args.AddRange(new[] { "-target", pal ? "pal-dvd" : "ntsc-dvd", "-b:v", kilobits.ToString(CultureInfo.InvariantCulture),
+                        args.AddRange(new[] { "-target", pal ? "pal-dvd" : "ntsc-dvd", "-b:v", bitsPerSecond.ToString(CultureInfo.InvariantCulture),
                             "-maxrate:v", "8000000", "-vf", scale, "-aspect", "16:9" });
                         if (hasAudio) args.AddRange(new[] { "-c:a", "ac3", "-b:a", "192k", "-ac", "2" });
                     }
