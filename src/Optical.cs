@@ -121,7 +121,7 @@ namespace Velmevan.Media
             try
             {
                 image = Create("IMAPI2FS.MsftFileSystemImage");
-                image.ChooseImageDefaultsForMediaType(capacity <= 700 * 1024 * 1024 ? 2 : 6);
+                image.ChooseImageDefaultsForMediaType(capacity <= Discs.CD ? 2 : 6);
                 image.FileSystemsToCreate = 7;
                 image.VolumeName = "VELMEVAN_MEDIA";
                 // Capacity is in bytes and blocks are 2048 bytes, so a 700 MiB disc (734003200
