@@ -117,7 +117,7 @@ namespace Velmevan.Media {
                   if(slowRead!=null) slowRead(sector);
                   // After the warning, recovery mode waits 3 more seconds; otherwise it waits
                   // until completion or cancellation.
-                  signaled=WaitHandle.WaitAny(waits,recover?3000:Timeout.Infinite);
+                  signaled=WaitHandle.WaitAny(waits,recover?RecoveryReadMilliseconds-SlowReadMilliseconds:Timeout.Infinite);
                 }
               }finally{
                 // Any outcome other than completion cancels the request. GetOverlappedResult then
