@@ -250,13 +250,13 @@ namespace Velmevan.Media
                     {
                         if (audio)
                         {
-                            dynamic _write = sender;
-                            _write.CancelAddTrack();
+                            dynamic writer = sender;
+                            writer.CancelAddTrack();
                         }
                         else
                         {
-                            dynamic _write = sender;
-                            _write.CancelWrite();
+                            dynamic writer = sender;
+                            writer.CancelWrite();
                         }
                     }
 
