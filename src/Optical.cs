@@ -232,7 +232,7 @@ namespace Velmevan.Media
             dynamic format = null;
             var exclusive = false;
             var subscribed = false;
-            var stateChanged = false;
+            var mediaPrepared = false;
             // Any audio files make the project an audio CD written track at once; otherwise the
             // prepared image is written as data.
             bool audio = project.Audio.Count > 0;
@@ -318,7 +318,7 @@ namespace Velmevan.Media
                     format.PrepareMedia();
                     // Set after PrepareMedia and cleared once ReleaseMedia succeeds, so the
                     // finally block releases media only when track writing was interrupted.
-                    stateChanged = true;
+                    mediaPrepared = true;
                     var sectors = project.Audio.Sum(delegate(string p)
                     {
                         var wave = Discs.WaveData(p);
@@ -340,7 +340,7 @@ namespace Velmevan.Media
                     }
 
                     format.ReleaseMedia();
-                    stateChanged = false;
+                    mediaPrepared = false;
                 }
                 else
                 {
@@ -368,7 +368,7 @@ namespace Velmevan.Media
             }
             finally
             {
-                if (stateChanged)
+                if (mediaPrepared)
                 {
                     try
                     {
