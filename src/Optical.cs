@@ -178,7 +178,7 @@ namespace Velmevan.Media
                             token.ThrowIfCancellationRequested();
                             // Each read asks for at most 1 MiB and never more than the bytes still
                             // remaining in the image.
-                            iso.Read(buffer, (int)Math.Min((long)buffer.Length, stat.cbSize - written), read);
+                            iso.Read(buffer, (int)Math.Min(buffer.Length, stat.cbSize - written), read);
                             var chunk = Marshal.ReadInt32(read);
                             // A read that returns nothing before the reported size is reached
                             // would otherwise loop forever, so it is treated as a truncated image.

@@ -44,7 +44,7 @@ namespace Velmevan.Media
         {
             // Reads are capped at the bytes left in the range: with length 10 and the position 7
             // bytes in, a request for 100 returns 3. A position past the range end reads 0.
-            int got = file.Read(buffer, 0, (int)Math.Min((long)count, Math.Max(0, length - (file.Position - offset))));
+            int got = file.Read(buffer, 0, (int)Math.Min(count, Math.Max(0, length - (file.Position - offset))));
             if (read != IntPtr.Zero) Marshal.WriteInt32(read, got);
         }
 
@@ -79,7 +79,7 @@ namespace Velmevan.Media
             long done = 0;
             while (done < count)
             {
-                int wanted = (int)Math.Min((long)buffer.Length,
+                int wanted = (int)Math.Min(buffer.Length,
                     Math.Min(count - done, Math.Max(0, length - (file.Position - offset))));
                 int got = file.Read(buffer, 0, wanted);
                 if (got == 0) break;
