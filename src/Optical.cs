@@ -121,7 +121,7 @@ namespace Velmevan.Media
             try
             {
                 image = Create("IMAPI2FS.MsftFileSystemImage");
-                image.ChooseImageDefaultsForMediaType(capacity <= 700 * 1024 * 1024 ? 2 : 6);
+                image.ChooseImageDefaultsForMediaType(capacity <= Discs.CD ? 2 : 6);
                 image.FileSystemsToCreate = 7;
                 image.VolumeName = "VELMEVAN_MEDIA";
                 // Capacity is in bytes and blocks are 2048 bytes, so a 700 MiB disc (734003200
@@ -178,7 +178,7 @@ namespace Velmevan.Media
                             token.ThrowIfCancellationRequested();
                             // Each read asks for at most 1 MiB and never more than the bytes still
                             // remaining in the image.
-                            iso.Read(buffer, (int)Math.Min((long)buffer.Length, stat.cbSize - written), read);
+                            iso.Read(buffer, (int)Math.Min(buffer.Length, stat.cbSize - written), read);
                             var chunk = Marshal.ReadInt32(read);
                             // A read that returns nothing before the reported size is reached
                             // would otherwise loop forever, so it is treated as a truncated image.
@@ -232,7 +232,7 @@ namespace Velmevan.Media
             dynamic format = null;
             var exclusive = false;
             var subscribed = false;
-            var stateChanged = false;
+            var mediaPrepared = false;
             // Any audio files make the project an audio CD written track at once; otherwise the
             // prepared image is written as data.
             bool audio = project.Audio.Count > 0;
@@ -250,13 +250,13 @@ namespace Velmevan.Media
                     {
                         if (audio)
                         {
-                            dynamic _write = sender;
-                            _write.CancelAddTrack();
+                            dynamic writer = sender;
+                            writer.CancelAddTrack();
                         }
                         else
                         {
-                            dynamic _write = sender;
-                            _write.CancelWrite();
+                            dynamic writer = sender;
+                            writer.CancelWrite();
                         }
                     }
 
@@ -318,7 +318,7 @@ namespace Velmevan.Media
                     format.PrepareMedia();
                     // Set after PrepareMedia and cleared once ReleaseMedia succeeds, so the
                     // finally block releases media only when track writing was interrupted.
-                    stateChanged = true;
+                    mediaPrepared = true;
                     var sectors = project.Audio.Sum(delegate(string p)
                     {
                         var wave = Discs.WaveData(p);
@@ -340,7 +340,7 @@ namespace Velmevan.Media
                     }
 
                     format.ReleaseMedia();
-                    stateChanged = false;
+                    mediaPrepared = false;
                 }
                 else
                 {
@@ -368,7 +368,7 @@ namespace Velmevan.Media
             }
             finally
             {
-                if (stateChanged)
+                if (mediaPrepared)
                 {
                     try
                     {
