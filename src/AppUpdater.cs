@@ -33,7 +33,7 @@ namespace Velmevan.Media
         /// Registry subkey under the current user holding Enabled, the checkbox state as 1 or 0,
         /// and LastAttempt, UTC ticks as an invariant string.
         /// </summary>
-        private const string Preferences = @"Software\Velmevan\MediaConverter\Updates";
+        private const string SettingsKey = @"Software\Velmevan\MediaConverter\Updates";
         private readonly Form owner;
         private readonly ToolStripMenuItem menu;
         private readonly ToolStripMenuItem check;
@@ -117,7 +117,7 @@ namespace Velmevan.Media
         {
             // A missing key, or a key without Enabled, means enabled; a read or conversion error
             // turns automatic checks off.
-            try { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences)) return key == null || Convert.ToInt32(key.GetValue("Enabled", 1)) != 0; }
+            try { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey)) return key == null || Convert.ToInt32(key.GetValue("Enabled", 1)) != 0; }
             catch { return false; }
         }
 
@@ -125,7 +125,7 @@ namespace Velmevan.Media
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey))
                 {
                     long previous;
                     // Due when no stamp exists, the stamp does not parse, it lies in the future,
@@ -142,7 +142,7 @@ namespace Velmevan.Media
         {
             // Write failures are ignored; without a stored stamp, Due simply reports the next
             // check as due.
-            try { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Preferences)) key.SetValue(name, value); }
+            try { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsKey)) key.SetValue(name, value); }
             catch (Exception) { }
         }
 
