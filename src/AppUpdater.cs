@@ -102,7 +102,7 @@ namespace Velmevan.Media
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Velmevan\MediaConverter"))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppInfo.RegistryPath))
                 {
                     // A missing key or a non-string value gives null, which makes the copy count
                     // as portable.
@@ -206,7 +206,7 @@ namespace Velmevan.Media
                 if (disposed) return;
                 // Compared with the running version string; an equal or older release leaves
                 // available and the menu unchanged.
-                if (UpdateManifest.IsNewer(release.Version, "1.2.0"))
+                if (UpdateManifest.IsNewer(release.Version, AppInfo.Version))
                 {
                     available = release;
                     menu.Text = "Updates (available)";
@@ -340,7 +340,7 @@ namespace Velmevan.Media
                 // The description is verified again from disk instead of relying on the process
                 // that started the helper.
                 UpdateRelease release = UpdateManifest.Parse(File.ReadAllText(Path.Combine(folder, "release.json")), UpdateManifest.PublicKey());
-                if (!UpdateManifest.IsNewer(release.Version, "1.2.0")) throw new InvalidDataException("The update must be newer than the running version.");
+                if (!UpdateManifest.IsNewer(release.Version, AppInfo.Version)) throw new InvalidDataException("The update must be newer than the running version.");
                 int viewer;
                 // The id must be positive and must not be this helper itself.
                 if (!int.TryParse(args[2], out viewer) || viewer <= 0 || viewer == Process.GetCurrentProcess().Id) throw new InvalidDataException("Invalid viewer process.");
