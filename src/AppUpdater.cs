@@ -376,8 +376,8 @@ namespace Velmevan.Media
                     if (!UpdateManifest.IsNewer(release.Version, FileVersionInfo.GetVersionInfo(installed).ProductVersion.Trim())) throw new InvalidDataException("The installed application is already at this version or newer.");
                     // Silent install into the existing installation folder, with no reboot and
                     // without closing or restarting other applications.
-                    string args2 = "/SILENT /SP- /NORESTART /NOCLOSEAPPLICATIONS /NOFORCECLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=" + Quote(Path.GetDirectoryName(installed));
-                    using (Process setup = Process.Start(new ProcessStartInfo(Path.Combine(folder, "setup.exe"), args2) { UseShellExecute = false }))
+                    string setupArguments = "/SILENT /SP- /NORESTART /NOCLOSEAPPLICATIONS /NOFORCECLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=" + Quote(Path.GetDirectoryName(installed));
+                    using (Process setup = Process.Start(new ProcessStartInfo(Path.Combine(folder, "setup.exe"), setupArguments) { UseShellExecute = false }))
                     {
                         // setup.exe stays open for reading while the installer runs.
                         setup.WaitForExit();
