@@ -12,18 +12,13 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Drawing;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace Velmevan.Media
 {
@@ -33,7 +28,7 @@ namespace Velmevan.Media
         /// Registry subkey under the current user holding Enabled, the checkbox state as 1 or 0,
         /// and LastAttempt, UTC ticks as an invariant string.
         /// </summary>
-        private const string Preferences = @"Software\Velmevan\MediaConverter\Updates";
+        private const string SettingsKey = @"Software\Velmevan\MediaConverter\Updates";
         private readonly Form owner;
         private readonly ToolStripMenuItem menu;
         private readonly ToolStripMenuItem check;
@@ -102,7 +97,7 @@ namespace Velmevan.Media
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Velmevan\MediaConverter"))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppInfo.RegistryPath))
                 {
                     // A missing key or a non-string value gives null, which makes the copy count
                     // as portable.
@@ -117,7 +112,7 @@ namespace Velmevan.Media
         {
             // A missing key, or a key without Enabled, means enabled; a read or conversion error
             // turns automatic checks off.
-            try { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences)) return key == null || Convert.ToInt32(key.GetValue("Enabled", 1)) != 0; }
+            try { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey)) return key == null || Convert.ToInt32(key.GetValue("Enabled", 1)) != 0; }
             catch { return false; }
         }
 
@@ -125,7 +120,7 @@ namespace Velmevan.Media
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey))
                 {
                     long previous;
                     // Due when no stamp exists, the stamp does not parse, it lies in the future,
@@ -142,7 +137,7 @@ namespace Velmevan.Media
         {
             // Write failures are ignored; without a stored stamp, Due simply reports the next
             // check as due.
-            try { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Preferences)) key.SetValue(name, value); }
+            try { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsKey)) key.SetValue(name, value); }
             catch (Exception) { }
         }
 
@@ -206,7 +201,7 @@ namespace Velmevan.Media
                 if (disposed) return;
                 // Compared with the running version string; an equal or older release leaves
                 // available and the menu unchanged.
-                if (UpdateManifest.IsNewer(release.Version, "1.2.0"))
+                if (UpdateManifest.IsNewer(release.Version, AppInfo.Version))
                 {
                     available = release;
                     menu.Text = "Updates (available)";
@@ -340,7 +335,7 @@ namespace Velmevan.Media
                 // The description is verified again from disk instead of relying on the process
                 // that started the helper.
                 UpdateRelease release = UpdateManifest.Parse(File.ReadAllText(Path.Combine(folder, "release.json")), UpdateManifest.PublicKey());
-                if (!UpdateManifest.IsNewer(release.Version, "1.2.0")) throw new InvalidDataException("The update must be newer than the running version.");
+                if (!UpdateManifest.IsNewer(release.Version, AppInfo.Version)) throw new InvalidDataException("The update must be newer than the running version.");
                 int viewer;
                 // The id must be positive and must not be this helper itself.
                 if (!int.TryParse(args[2], out viewer) || viewer <= 0 || viewer == Process.GetCurrentProcess().Id) throw new InvalidDataException("Invalid viewer process.");
@@ -376,8 +371,8 @@ namespace Velmevan.Media
                     if (!UpdateManifest.IsNewer(release.Version, FileVersionInfo.GetVersionInfo(installed).ProductVersion.Trim())) throw new InvalidDataException("The installed application is already at this version or newer.");
                     // Silent install into the existing installation folder, with no reboot and
                     // without closing or restarting other applications.
-                    string args2 = "/SILENT /SP- /NORESTART /NOCLOSEAPPLICATIONS /NOFORCECLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=" + Quote(Path.GetDirectoryName(installed));
-                    using (Process setup = Process.Start(new ProcessStartInfo(Path.Combine(folder, "setup.exe"), args2) { UseShellExecute = false }))
+                    string setupArguments = "/SILENT /SP- /NORESTART /NOCLOSEAPPLICATIONS /NOFORCECLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=" + Quote(Path.GetDirectoryName(installed));
+                    using (Process setup = Process.Start(new ProcessStartInfo(Path.Combine(folder, "setup.exe"), setupArguments) { UseShellExecute = false }))
                     {
                         // setup.exe stays open for reading while the installer runs.
                         setup.WaitForExit();
