@@ -818,7 +818,7 @@ namespace Velmevan.Media
 				? "Failed" : photo.Status ?? (photo.ImportError == null ? "Ready" : "Read error");
 			row.Cells[2].ToolTipText = photo.ImportError ?? (photo.Output ?? photo.Status);
 			if (photo.Status == InvertedExportStatus)
-				row.Cells[2].ToolTipText = "Film base unavailable. Used simple inversion.\n" + photo.Output;
+				row.Cells[2].ToolTipText = Photos.FilmEstimateWarning + "\n" + photo.Output;
 		}
 		// Redraw just that photo's row, and its detail line when it is the
 		// selected photo.
@@ -840,7 +840,7 @@ namespace Velmevan.Media
 				: photo.ImportError ?? (photo.Status != null && photo.Status.StartsWith("Failed", StringComparison.Ordinal)
 					? photo.Status : photo.Output ?? "");
 			if (photo != null && photo.Status == InvertedExportStatus)
-				photoDetail.Text = "Film base unavailable. Used simple inversion.\n" + photoDetail.Text;
+				photoDetail.Text = Photos.FilmEstimateWarning + "\n" + photoDetail.Text;
 			photoDetail.Visible = photoDetail.Text.Length > 0;
 			// Open file and Show in folder are shown only once the photo has an output.
 			resultActions.Visible = photo != null && photo.Output != null;
@@ -1154,7 +1154,7 @@ namespace Velmevan.Media
 				lines.Add("Per-photo preview · " + PhotoFilter.Names[(int)effective.Kind]);
 			if (photo != null && photo.ImportError == null && effective.Kind == PhotoFilterKind.ColorFilm)
 				lines.Add(effective.Sample != null ? "Film base · Sampled"
-					: effective.UsesInversionFallback(photo) ? "Film base unavailable. Used simple inversion."
+					: effective.UsesInversionFallback(photo) ? Photos.FilmEstimateWarning
 						: "Film base · Automatic estimate");
 			// Filters are photo-specific. A photo override may intentionally
 			// differ from the batch/default source currently shown in the control.
