@@ -91,8 +91,8 @@ namespace Velmevan.Media
 		/// Parallel to values and filled in AddAdjustment; the exposure slider works in hundredths,
 		/// so -3 to 3 EV becomes -300 to 300.
 		/// </summary>
-		readonly TrackBar[] sliders = new TrackBar[6];
-		readonly LinkLabel[] fieldDefaults = new LinkLabel[6];
+		readonly TrackBar[] sliders = new TrackBar[PhotoEdits.AdjustmentCount];
+		readonly LinkLabel[] fieldDefaults = new LinkLabel[PhotoEdits.AdjustmentCount];
 		readonly TableLayoutPanel workspace, empty;
 		readonly FlowLayoutPanel queueActions, resultActions, aiControls, viewControls;
 		/// <summary>
@@ -280,7 +280,7 @@ namespace Velmevan.Media
 			PhotoLayout.Add(inspector, scope, false);
 			// Colorize (index 5) sits above the scrolling area with a bold heading, so it stays
 			// visible; the other five fields go into the scrolling panel below.
-			AddAdjustment(inspector, 5, true);
+			AddAdjustment(inspector, PhotoEdits.ColorizeField, true);
 			PhotoLayout.Add(inspector, downloadColor, false);
 			var adjustments = PhotoLayout.Stack(1);
 			adjustments.Dock = DockStyle.Top;
@@ -313,7 +313,7 @@ namespace Velmevan.Media
 			PhotoLayout.Add(adjustments, AdjustmentActions(autoAdjust, reset), false);
 			PhotoLayout.Add(adjustments, AdjustmentActions(applySuggestion, discardSuggestion), false);
 			// Fields 0 to 4 in order: exposure, contrast, highlights, saturation, sharpening.
-			for (var parameter = 0; parameter < 5; parameter++) AddAdjustment(adjustments, parameter);
+			for (var parameter = 0; parameter < PhotoEdits.ColorizeField; parameter++) AddAdjustment(adjustments, parameter);
 			// The adjustments stack is top-docked and auto-sized inside an AutoScroll panel, so
 			// the panel scrolls once the stack grows taller than the inspector.
 			var adjustmentsScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Margin = Padding.Empty };
@@ -947,7 +947,7 @@ namespace Velmevan.Media
 			if (single.Checked && (photo == null || photo.ImportError != null)) return;
 			// Edits to fields 0 to 4 go into the active suggestion; Colorize always goes to the
 			// photo's overrides or the defaults.
-			var suggestion = index == 5 ? null : ActiveSuggestion(photo);
+			var suggestion = index == PhotoEdits.ColorizeField ? null : ActiveSuggestion(photo);
 			var target = suggestion ?? (single.Checked ? photo.Overrides : defaults);
 			// Only a manual per-photo edit sets the override flag; editing a suggestion leaves
 			// flags unchanged until Apply.
@@ -1034,7 +1034,7 @@ namespace Velmevan.Media
 					// Edits.Filter only as an analysis context and must never promote
 					// that resolved value into this photo's manual override; the
 					// applied exposure/color sliders must keep deferring to batch.
-					for (var index = 0; index < 5; index++)
+					for (var index = 0; index < PhotoEdits.ColorizeField; index++)
 						if (current[index] != proposal[index])
 						{
 							// Only values that differ from the current result become overrides.
@@ -1112,7 +1112,7 @@ namespace Velmevan.Media
 				var overridden = photo != null && photo.HasOverride[index];
 				// Colorize is the exception: it stays This photo's own taste even
 				// in a suggestion, so its per-row reset link remains available.
-				link.Visible = single.Checked && readable && (suggestion == null || index == 5);
+				link.Visible = single.Checked && readable && (suggestion == null || index == PhotoEdits.ColorizeField);
 				var text = overridden ? "Reset to batch" : "Batch value";
 				if (link.Text != text)
 				{
