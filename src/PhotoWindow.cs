@@ -555,17 +555,17 @@ namespace Velmevan.Media
 					PhotoDependencies.PrepareColor(report, token, true));
 				if (!IsDisposed) SchedulePreview();
 			};
-			// The EventHandler cast selects the async void (object, EventArgs) overload of Export,
-			// not the Task overload that takes targets.
+			// The sender and event arguments select the async void (object, EventArgs) overload of
+			// Export, not the Task overload that takes targets.
 			export.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Export)(sender, e); };
+			{ Export(sender, e); };
 			retryRead.Click += async delegate { await RetryImports(); };
 			retryExport.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Retry)(sender, e); };
+			{ Retry(sender, e); };
 			openFile.Click += delegate { if (Current != null) PhotoLayout.OpenResult(Current.Output, false, status); };
 			showFolder.Click += delegate { if (Current != null) PhotoLayout.OpenResult(Current.Output, true, status); };
 			slideshow.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Slideshow)(sender, e); };
+			{ Slideshow(sender, e); };
 			Shown += delegate(object sender, EventArgs e)
 			{
 				if (host == null) PhotoLayout.LimitToScreen(this);
