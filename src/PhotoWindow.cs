@@ -1329,7 +1329,7 @@ namespace Velmevan.Media
 			// newer render or a cancel has replaced this one.
 			var cts = new CancellationTokenSource();
 			previewCancellation = cts;
-			Bitmap[] preview = null;
+			Bitmap[] images = null;
 			try
 			{
 				var inputSize = photo.Dimensions;
@@ -1337,7 +1337,7 @@ namespace Velmevan.Media
 				// current one.
 				var report = new Progress<string>(delegate(string message)
 				{ if (previewCancellation == cts && !cts.IsCancellationRequested) status.Text = message; });
-				preview = await Task.Run(delegate
+				images = await Task.Run(delegate
 				{
 					// Scale 0 means no AI step. Progress is reported only when colorizing, since
 					// that is where model messages come from.
@@ -1346,11 +1346,11 @@ namespace Velmevan.Media
 				});
 				if (previewCancellation != cts || IsDisposed) return;
 				// The third argument is true when a different photo is now shown.
-				this.preview.SetImages(preview[0], preview[1], !ReferenceEquals(previewPhoto, photo));
+				preview.SetImages(images[0], images[1], !ReferenceEquals(previewPhoto, photo));
 				previewPhoto = photo;
 				// The bitmaps now belong to the preview control; clearing the local keeps finally
 				// from disposing them.
-				preview = null;
+				images = null;
 			}
 			catch (OperationCanceledException) { }
 			catch (Exception ex)
@@ -1367,8 +1367,8 @@ namespace Velmevan.Media
 			finally
 			{
 				// Bitmaps from a render that was superseded or failed are disposed here.
-				if (preview != null)
-					foreach (var image in preview) image.Dispose();
+				if (images != null)
+					foreach (var image in images) image.Dispose();
 				// Only the render that is still current clears the loading state; an older one
 				// leaves the newer render's state alone.
 				if (previewCancellation == cts)
