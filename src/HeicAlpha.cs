@@ -91,10 +91,10 @@ namespace Velmevan.Media
             // between.
             Box[] boxes = Children(reader, properties.Data, properties.End).ToArray();
             // With no ipco, the default box has Data and End 0, so no properties are read.
-            Box properties2 = boxes.FirstOrDefault(b => b.Type == "ipco");
+            Box container = boxes.FirstOrDefault(b => b.Type == "ipco");
             var alpha = new HashSet<uint>();
             uint index = 0;
-            foreach (Box property in Children(reader, properties2.Data, properties2.End))
+            foreach (Box property in Children(reader, container.Data, container.End))
             {
                 token.ThrowIfCancellationRequested();
                 ++index;
