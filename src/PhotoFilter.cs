@@ -43,7 +43,7 @@ namespace Velmevan.Media
 
         public override bool Equals(object other)
         {
-            return other is PhotoFilter other_filter && Equals(other_filter);
+            return other is PhotoFilter filter && Equals(filter);
         }
 
         public override int GetHashCode()
