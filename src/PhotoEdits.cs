@@ -84,18 +84,18 @@ namespace Velmevan.Media
                 // Per channel value from 0 to 255, the curve scales by exposure and then stretches
                 // around 127.5 by contrast. With Exposure 0 and Contrast 50, a value of 100
                 // becomes (100 - 127.5) * 1.5 + 127.5 = 86.25.
-                var c = "(val*" + Tools.Number(exposureMultiplier) + "-127.5)*" + Tools.Number(contrastMultiplier) + "+127.5";
+                var curve = "(val*" + Tools.Number(exposureMultiplier) + "-127.5)*" + Tools.Number(contrastMultiplier) + "+127.5";
                 if (HighlightSoftening != 0)
                 {
                     // The backslash escapes the comma so the filter graph parser keeps it inside
                     // the expression.
-                    string t = "max(" + c + "-200\\,0)";
+                    string excess = "max(" + curve + "-200\\,0)";
                     // Values at or below 200 are untouched; above that, h/100 * t*t/(t+55) is
                     // subtracted. With HighlightSoftening 100, an output of 255 has t = 55 and
                     // drops by 55 * 55 / 110 = 27.5, to 227.5.
-                    c += "-" + Tools.Number((double)HighlightSoftening / 100) + "*" + t + "*" + t + "/(" + t + "+55)";
+                    curve += "-" + Tools.Number((double)HighlightSoftening / 100) + "*" + excess + "*" + excess + "/(" + excess + "+55)";
                 }
-                filters.Add("lutrgb=r=" + c + ":g=" + c + ":b=" + c);
+                filters.Add("lutrgb=r=" + curve + ":g=" + curve + ":b=" + curve);
             }
             if (Saturation != 0)
             {
