@@ -27,7 +27,7 @@ namespace Velmevan.Media
             {
                 var preview = workspace.File("filtered.png");
                 Photos.Render(photo, new PhotoEdits { Filter = current.Filter }, preview, token,
-                    "scale=w=144:h=108:force_original_aspect_ratio=decrease:flags=lanczos");
+                    Photos.ThumbnailScale);
                 // The bytes are read before the workspace is disposed, so the temporary file only
                 // has to last for this block.
                 return Suggest(System.IO.File.ReadAllBytes(preview), current);
