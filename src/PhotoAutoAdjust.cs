@@ -41,10 +41,10 @@ namespace Velmevan.Media
         public static PhotoEdits Suggest(byte[] thumbnail, PhotoEdits current)
         {
             if (thumbnail == null) return null;
-            // red counts weighted brightness, minimum and maximum count each pixel's lowest and
+            // brightness counts weighted luma, minimum and maximum count each pixel's lowest and
             // highest channel, and saturation counts the gap between them; every index stays
             // within 0 to 255.
-            var red = new int[256]; var minimum = new int[256]; var maximum = new int[256]; var saturation = new int[256];
+            var brightness = new int[256]; var minimum = new int[256]; var maximum = new int[256]; var saturation = new int[256];
             var pixels = 0; int x, y;
             using (var stream = new System.IO.MemoryStream(thumbnail))
             using (var image = new Bitmap(stream))
@@ -57,17 +57,17 @@ namespace Velmevan.Media
                     var high = Math.Max(pixel.R, Math.Max(pixel.G, pixel.B));
                     // The weights 54, 183 and 19 sum to 256, so after adding 128 and shifting by 8
                     // the index is the rounded weighted mean. For white, (256·255+128)>>8 is 255.
-                    red[(54 * pixel.R + 183 * pixel.G + 19 * pixel.B + 128) >> 8]++;
+                    brightness[(54 * pixel.R + 183 * pixel.G + 19 * pixel.B + 128) >> 8]++;
                     minimum[low]++; maximum[high]++; saturation[high - low]++;
                     pixels++;
                 }
             }
             if (pixels == 0) return null;
-            var middle = Photos.Percentile(red, pixels, 0.50);
-            var shadows = Photos.Percentile(red, pixels, 0.05);
-            var highlights = Photos.Percentile(red, pixels, 0.95);
-            var deepHighlights = Photos.Percentile(red, pixels, 0.98);
-            var lowerMidtones = Photos.Percentile(red, pixels, 0.25);
+            var middle = Photos.Percentile(brightness, pixels, 0.50);
+            var shadows = Photos.Percentile(brightness, pixels, 0.05);
+            var highlights = Photos.Percentile(brightness, pixels, 0.95);
+            var deepHighlights = Photos.Percentile(brightness, pixels, 0.98);
+            var lowerMidtones = Photos.Percentile(brightness, pixels, 0.25);
             var channelHigh = Photos.Percentile(maximum, pixels, 0.99);
             var channelLow = Photos.Percentile(minimum, pixels, 0.01);
             var exposure = SuggestExposure(middle, lowerMidtones, highlights, channelHigh);
