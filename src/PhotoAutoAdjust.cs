@@ -85,18 +85,18 @@ namespace Velmevan.Media
             {
                 // Takes the larger distance of the 1% lowest and 99% highest channel levels from
                 // mid-grey 127.5, so the contrast cap below keeps both extremes within 0–255.
-                var darkest = Math.Max(Math.Abs(channelLow * gain - 127.5), Math.Abs(channelHigh * gain - 127.5));
+                var farthest = Math.Max(Math.Abs(channelLow * gain - 127.5), Math.Abs(channelHigh * gain - 127.5));
                 // If the extreme level after gain is 250, its distance is 122.5 and the cap is
                 // 100·(127.5/122.5−1) ≈ 4.08, which rounds to 4.
-                contrast = Math.Min(contrast, Math.Max(0, 100 * (127.5 / Math.Max(1, darkest) - 1)));
+                contrast = Math.Min(contrast, Math.Max(0, 100 * (127.5 / Math.Max(1, farthest) - 1)));
             }
             contrast = Math.Round(contrast);
             // Projects the 98th-percentile brightness through the exposure gain and a contrast
             // stretch about 127.5.
-            var highlightDeviation = (deepHighlights * gain - 127.5) * (1 + contrast / 100) + 127.5;
+            var projectedHighlight = (deepHighlights * gain - 127.5) * (1 + contrast / 100) + 127.5;
             // Softening starts once that projected level passes 210. A projected 234 gives
             // (234−210)·1.25 = 30, and the value is capped at 45.
-            var highlightSoftening = Limit((highlightDeviation - 210) * 1.25, 0, 45);
+            var highlightSoftening = Limit((projectedHighlight - 210) * 1.25, 0, 45);
             var typicalSaturation = Photos.Percentile(saturation, pixels, 0.50);
             var richSaturation = Photos.Percentile(saturation, pixels, 0.90);
             // Nearly grey images, with a median saturation under 10, and images with a clipped
