@@ -420,26 +420,26 @@ namespace Velmevan.Media
                         // These are the Lab f-values for X and Z, derived from the pixel's own Y
                         // f-value and the sampled chroma scaled by the blend. At full strength, a
                         // sampled 50 shifts the first value by 0.1.
-                        var naturalA = gray + colorBlend * sampledA / 500;
-                        var naturalB = gray - colorBlend * sampledB / 200;
+                        var fx = gray + colorBlend * sampledA / 500;
+                        var fz = gray - colorBlend * sampledB / 200;
                         // Below full strength, a pixel that already has colour keeps (1 − blend)
                         // of its own X and Z offset from grey; grey pixels take only the model's
                         // colour.
                         if (strength < 100 && (row[i] != row[i + 1] || row[i + 1] != row[i + 2]))
                         {
-                            var linearBlue = Linear[row[i + 2]];
+                            var linearRed = Linear[row[i + 2]];
                             var linearGreen = Linear[row[i + 1]];
-                            var linearRed = Linear[row[i]];
-                            var sourceX = 0.4124564 * linearBlue + 0.3575761 * linearGreen + 0.1804375 * linearRed;
-                            var sourceZ = 0.0193339 * linearBlue + 0.1191920 * linearGreen + 0.9503041 * linearRed;
-                            var sourceGray = Lab(sourceX / 0.95047);
-                            var sourceB = Lab(sourceZ / 1.08883);
-                            naturalA += (1 - colorBlend) * (sourceGray - gray);
-                            naturalB += (1 - colorBlend) * (sourceB - gray);
+                            var linearBlue = Linear[row[i]];
+                            var sourceX = 0.4124564 * linearRed + 0.3575761 * linearGreen + 0.1804375 * linearBlue;
+                            var sourceZ = 0.0193339 * linearRed + 0.1191920 * linearGreen + 0.9503041 * linearBlue;
+                            var sourceFx = Lab(sourceX / 0.95047);
+                            var sourceFz = Lab(sourceZ / 1.08883);
+                            fx += (1 - colorBlend) * (sourceFx - gray);
+                            fz += (1 - colorBlend) * (sourceFz - gray);
                         }
                         // Change chroma but deliberately keep luminance L = input Lab.
-                        var x0 = 0.95047 * FromLab(naturalA);
-                        var z0 = 1.08883 * FromLab(naturalB);
+                        var x0 = 0.95047 * FromLab(fx);
+                        var z0 = 1.08883 * FromLab(fz);
                         // Standard XYZ to linear sRGB matrix, using the original luminance as Y.
                         var red = 3.2404542 * x0 - 1.5371385 * luminance - 0.4985314 * z0;
                         var green = -0.9692660 * x0 + 1.8760108 * luminance + 0.0415560 * z0;
