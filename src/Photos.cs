@@ -152,7 +152,7 @@ internal static class Photos {
  static string Source(Photo photo, CancellationToken token) {
   string probe = Tools.Run("ffprobe", new[] { "-v", "error", "-protocol_whitelist", "file,pipe", "-show_streams", "-show_stream_groups", "-of", "json", "-i", photo.Path }, token, null, 30).Output;
   Dictionary<string, object> root = Dict(new JavaScriptSerializer { MaxJsonLength = 4194304 }.DeserializeObject(probe));
-  Dictionary<string, object>[] video; video = Items(root, "streams").Where(s => Str(s, "codec_type") == "video").ToArray();
+  Dictionary<string, object>[] video = Items(root, "streams").Where(s => Str(s, "codec_type") == "video").ToArray();
   if (video.Length == 0) throw new IOException("No still image was found.");
   Dictionary<string, object> selected = video.FirstOrDefault(Default) ?? video[0];
   Dictionary<string, object>[] grids = Items(root, "stream_groups").Where(g => Str(g, "type") == "Tile Grid").ToArray();
@@ -268,9 +268,8 @@ internal static class Photos {
    // The size is applied only when AI is off and the target differs from the photo's size. The AI
    // path keeps full size for its own scaling.
    Render(photo, edits, optimized, token, settings.AI || size == photo.Dimensions ? null : Scale(size), status);
-   string processed;
-    if (settings.AI) {
-    processed = work.File("ai.png");
+   if (settings.AI) {
+    string processed = work.File("ai.png");
     PhotoDependencies.ProcessAI(optimized, processed, settings.AiScale, settings.EnhanceStrength, token, status, false);
     optimized = processed;
    }
