@@ -491,17 +491,17 @@ namespace Velmevan.Media
             // Pinning keeps the array's address fixed while the native tensor refers to it; the
             // handle is freed in finally.
             var pins = System.Runtime.InteropServices.GCHandle.Alloc(values, System.Runtime.InteropServices.GCHandleType.Pinned);
-            IntPtr input = IntPtr.Zero, outputValue = IntPtr.Zero;
+            IntPtr input = IntPtr.Zero, shapeInfo = IntPtr.Zero;
             IntPtr[] outputs = new IntPtr[1];
             try
             {
                 Check(Bind<CreateTensor>(Api.CreateTensor)(memory, pins.AddrOfPinnedObject(), (UIntPtr)(values.Length * 4), new long[] { 1, inputChannels, height, width }, (UIntPtr)4, 1, out input));
                 Check(Bind<RunSession>(Api.Run)(session, IntPtr.Zero, new IntPtr[] { inputName }, new IntPtr[] { input }, (UIntPtr)1, new IntPtr[] { outputName }, (UIntPtr)1, outputs));
-                Check(Bind<ReadPointer>(Api.TensorShape)(outputs[0], out outputValue));
+                Check(Bind<ReadPointer>(Api.TensorShape)(outputs[0], out shapeInfo));
                 long[] shape = new long[4];
-                Check(Bind<ReadDimensions>(Api.Dimensions)(outputValue, shape, (UIntPtr)4));
+                Check(Bind<ReadDimensions>(Api.Dimensions)(shapeInfo, shape, (UIntPtr)4));
                 UIntPtr count;
-                Check(Bind<ReadSize>(Api.TensorSize)(outputValue, out count));
+                Check(Bind<ReadSize>(Api.TensorSize)(shapeInfo, out count));
                 // Any shape other than 1×channels×(height×scale)×(width×scale), or an element
                 // count different from result.Length, throws before anything is copied.
                 if (shape[0] != 1 || shape[1] != channels || shape[2] != height * scale || shape[3] != width * scale || (long)count.ToUInt64() != result.Length) throw new IOException("The AI model returned unexpected dimensions.");
@@ -511,7 +511,7 @@ namespace Velmevan.Media
             }
             finally
             {
-                Drop(Api.ReleaseShape, outputValue);
+                Drop(Api.ReleaseShape, shapeInfo);
                 Drop(Api.ReleaseValue, outputs[0]);
                 Drop(Api.ReleaseValue, input);
                 pins.Free();
