@@ -437,7 +437,7 @@ namespace Velmevan.Media
             // 14 and 19 must both be 1 or both be 4. Those values are copied into the template
             // before the full comparison. On a match, both scale bytes are doubled and the scan
             // jumps past the match.
-            int oldWide = 0, newWide = 0;
+            int ones = 0, fours = 0;
             for (int i = 0; i <= data.Length - exact.Length; i++)
             {
                 if (data[i] != exact[0] || data[i + 1] != exact[1]) continue;
@@ -452,12 +452,12 @@ namespace Velmevan.Media
                 while (j < exact.Length && data[i + j] == exact[j]) j++;
                 if (j != exact.Length) continue;
                 data[i + 14] = data[i + 19] = (byte)(scale * 2);
-                if (scale == 1) oldWide++; else newWide++;
+                if (scale == 1) ones++; else fours++;
                 i += exact.Length - 1;
             }
             // The patched data is returned only when exactly 68 matches had value 1 and exactly 3
             // had value 4; any other count throws.
-            if (oldWide != 68 || newWide != 3) throw new IOException("The AI model's expected tile shapes are missing.");
+            if (ones != 68 || fours != 3) throw new IOException("The AI model's expected tile shapes are missing.");
             return data;
         }
 
