@@ -136,7 +136,7 @@ Photo[] Included(){return order.Items.Cast<ListViewItem>().Where(i=>i.Checked).S
 /// Frame count at 30 fps: 3 s gives 90 frames and 2.5 s gives 75. Because the spinner has one
 /// decimal place, seconds*30 is always a whole number.
 /// </summary>
-PhotoSlideshow Options(){var p=new PhotoSlideshow();p.FramesPerPhoto=(int)Math.Round(seconds.Value*30);p.Crossfade=transition.SelectedIndex==1;p.Portrait=orientation.SelectedIndex==1;
+PhotoSlideshow Options(){var p=new PhotoSlideshow();p.FramesPerPhoto=(int)Math.Round(seconds.Value*PhotoSlideshow.Fps);p.Crossfade=transition.SelectedIndex==1;p.Portrait=orientation.SelectedIndex==1;
 p.Music=music;return p;}
 /// <summary>
 /// Single place that turns running, playbackWorkspace, the checked photos and the music choice into
