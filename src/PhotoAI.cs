@@ -437,7 +437,7 @@ namespace Velmevan.Media
             // 14 and 19 must both be 1 or both be 4. Those values are copied into the template
             // before the full comparison. On a match, both scale bytes are doubled and the scan
             // jumps past the match.
-            int oldWide = 0, newWide = 0;
+            int ones = 0, fours = 0;
             for (int i = 0; i <= data.Length - exact.Length; i++)
             {
                 if (data[i] != exact[0] || data[i + 1] != exact[1]) continue;
@@ -452,12 +452,12 @@ namespace Velmevan.Media
                 while (j < exact.Length && data[i + j] == exact[j]) j++;
                 if (j != exact.Length) continue;
                 data[i + 14] = data[i + 19] = (byte)(scale * 2);
-                if (scale == 1) oldWide++; else newWide++;
+                if (scale == 1) ones++; else fours++;
                 i += exact.Length - 1;
             }
             // The patched data is returned only when exactly 68 matches had value 1 and exactly 3
             // had value 4; any other count throws.
-            if (oldWide != 68 || newWide != 3) throw new IOException("The AI model's expected tile shapes are missing.");
+            if (ones != 68 || fours != 3) throw new IOException("The AI model's expected tile shapes are missing.");
             return data;
         }
 
@@ -491,17 +491,17 @@ namespace Velmevan.Media
             // Pinning keeps the array's address fixed while the native tensor refers to it; the
             // handle is freed in finally.
             var pins = System.Runtime.InteropServices.GCHandle.Alloc(values, System.Runtime.InteropServices.GCHandleType.Pinned);
-            IntPtr input = IntPtr.Zero, outputValue = IntPtr.Zero;
+            IntPtr input = IntPtr.Zero, shapeInfo = IntPtr.Zero;
             IntPtr[] outputs = new IntPtr[1];
             try
             {
                 Check(Bind<CreateTensor>(Api.CreateTensor)(memory, pins.AddrOfPinnedObject(), (UIntPtr)(values.Length * 4), new long[] { 1, inputChannels, height, width }, (UIntPtr)4, 1, out input));
                 Check(Bind<RunSession>(Api.Run)(session, IntPtr.Zero, new IntPtr[] { inputName }, new IntPtr[] { input }, (UIntPtr)1, new IntPtr[] { outputName }, (UIntPtr)1, outputs));
-                Check(Bind<ReadPointer>(Api.TensorShape)(outputs[0], out outputValue));
+                Check(Bind<ReadPointer>(Api.TensorShape)(outputs[0], out shapeInfo));
                 long[] shape = new long[4];
-                Check(Bind<ReadDimensions>(Api.Dimensions)(outputValue, shape, (UIntPtr)4));
+                Check(Bind<ReadDimensions>(Api.Dimensions)(shapeInfo, shape, (UIntPtr)4));
                 UIntPtr count;
-                Check(Bind<ReadSize>(Api.TensorSize)(outputValue, out count));
+                Check(Bind<ReadSize>(Api.TensorSize)(shapeInfo, out count));
                 // Any shape other than 1×channels×(height×scale)×(width×scale), or an element
                 // count different from result.Length, throws before anything is copied.
                 if (shape[0] != 1 || shape[1] != channels || shape[2] != height * scale || shape[3] != width * scale || (long)count.ToUInt64() != result.Length) throw new IOException("The AI model returned unexpected dimensions.");
@@ -511,7 +511,7 @@ namespace Velmevan.Media
             }
             finally
             {
-                Drop(Api.ReleaseShape, outputValue);
+                Drop(Api.ReleaseShape, shapeInfo);
                 Drop(Api.ReleaseValue, outputs[0]);
                 Drop(Api.ReleaseValue, input);
                 pins.Free();

@@ -91,8 +91,8 @@ namespace Velmevan.Media
 		/// Parallel to values and filled in AddAdjustment; the exposure slider works in hundredths,
 		/// so -3 to 3 EV becomes -300 to 300.
 		/// </summary>
-		readonly TrackBar[] sliders = new TrackBar[6];
-		readonly LinkLabel[] fieldDefaults = new LinkLabel[6];
+		readonly TrackBar[] sliders = new TrackBar[PhotoEdits.AdjustmentCount];
+		readonly LinkLabel[] fieldDefaults = new LinkLabel[PhotoEdits.AdjustmentCount];
 		readonly TableLayoutPanel workspace, empty;
 		readonly FlowLayoutPanel queueActions, resultActions, aiControls, viewControls;
 		/// <summary>
@@ -280,7 +280,7 @@ namespace Velmevan.Media
 			PhotoLayout.Add(inspector, scope, false);
 			// Colorize (index 5) sits above the scrolling area with a bold heading, so it stays
 			// visible; the other five fields go into the scrolling panel below.
-			AddAdjustment(inspector, 5, true);
+			AddAdjustment(inspector, PhotoEdits.ColorizeField, true);
 			PhotoLayout.Add(inspector, downloadColor, false);
 			var adjustments = PhotoLayout.Stack(1);
 			adjustments.Dock = DockStyle.Top;
@@ -313,7 +313,7 @@ namespace Velmevan.Media
 			PhotoLayout.Add(adjustments, AdjustmentActions(autoAdjust, reset), false);
 			PhotoLayout.Add(adjustments, AdjustmentActions(applySuggestion, discardSuggestion), false);
 			// Fields 0 to 4 in order: exposure, contrast, highlights, saturation, sharpening.
-			for (var parameter = 0; parameter < 5; parameter++) AddAdjustment(adjustments, parameter);
+			for (var parameter = 0; parameter < PhotoEdits.ColorizeField; parameter++) AddAdjustment(adjustments, parameter);
 			// The adjustments stack is top-docked and auto-sized inside an AutoScroll panel, so
 			// the panel scrolls once the stack grows taller than the inspector.
 			var adjustmentsScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Margin = Padding.Empty };
@@ -555,17 +555,17 @@ namespace Velmevan.Media
 					PhotoDependencies.PrepareColor(report, token, true));
 				if (!IsDisposed) SchedulePreview();
 			};
-			// The EventHandler cast selects the async void (object, EventArgs) overload of Export,
-			// not the Task overload that takes targets.
+			// The sender and event arguments select the async void (object, EventArgs) overload of
+			// Export, not the Task overload that takes targets.
 			export.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Export)(sender, e); };
+			{ Export(sender, e); };
 			retryRead.Click += async delegate { await RetryImports(); };
 			retryExport.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Retry)(sender, e); };
+			{ Retry(sender, e); };
 			openFile.Click += delegate { if (Current != null) PhotoLayout.OpenResult(Current.Output, false, status); };
 			showFolder.Click += delegate { if (Current != null) PhotoLayout.OpenResult(Current.Output, true, status); };
 			slideshow.Click += delegate(object sender, EventArgs e)
-			{ ((EventHandler)Slideshow)(sender, e); };
+			{ Slideshow(sender, e); };
 			Shown += delegate(object sender, EventArgs e)
 			{
 				if (host == null) PhotoLayout.LimitToScreen(this);
@@ -818,7 +818,7 @@ namespace Velmevan.Media
 				? "Failed" : photo.Status ?? (photo.ImportError == null ? "Ready" : "Read error");
 			row.Cells[2].ToolTipText = photo.ImportError ?? (photo.Output ?? photo.Status);
 			if (photo.Status == InvertedExportStatus)
-				row.Cells[2].ToolTipText = "Film base unavailable. Used simple inversion.\n" + photo.Output;
+				row.Cells[2].ToolTipText = Photos.FilmEstimateWarning + "\n" + photo.Output;
 		}
 		// Redraw just that photo's row, and its detail line when it is the
 		// selected photo.
@@ -840,7 +840,7 @@ namespace Velmevan.Media
 				: photo.ImportError ?? (photo.Status != null && photo.Status.StartsWith("Failed", StringComparison.Ordinal)
 					? photo.Status : photo.Output ?? "");
 			if (photo != null && photo.Status == InvertedExportStatus)
-				photoDetail.Text = "Film base unavailable. Used simple inversion.\n" + photoDetail.Text;
+				photoDetail.Text = Photos.FilmEstimateWarning + "\n" + photoDetail.Text;
 			photoDetail.Visible = photoDetail.Text.Length > 0;
 			// Open file and Show in folder are shown only once the photo has an output.
 			resultActions.Visible = photo != null && photo.Output != null;
@@ -947,7 +947,7 @@ namespace Velmevan.Media
 			if (single.Checked && (photo == null || photo.ImportError != null)) return;
 			// Edits to fields 0 to 4 go into the active suggestion; Colorize always goes to the
 			// photo's overrides or the defaults.
-			var suggestion = index == 5 ? null : ActiveSuggestion(photo);
+			var suggestion = index == PhotoEdits.ColorizeField ? null : ActiveSuggestion(photo);
 			var target = suggestion ?? (single.Checked ? photo.Overrides : defaults);
 			// Only a manual per-photo edit sets the override flag; editing a suggestion leaves
 			// flags unchanged until Apply.
@@ -1034,7 +1034,7 @@ namespace Velmevan.Media
 					// Edits.Filter only as an analysis context and must never promote
 					// that resolved value into this photo's manual override; the
 					// applied exposure/color sliders must keep deferring to batch.
-					for (var index = 0; index < 5; index++)
+					for (var index = 0; index < PhotoEdits.ColorizeField; index++)
 						if (current[index] != proposal[index])
 						{
 							// Only values that differ from the current result become overrides.
@@ -1112,7 +1112,7 @@ namespace Velmevan.Media
 				var overridden = photo != null && photo.HasOverride[index];
 				// Colorize is the exception: it stays This photo's own taste even
 				// in a suggestion, so its per-row reset link remains available.
-				link.Visible = single.Checked && readable && (suggestion == null || index == 5);
+				link.Visible = single.Checked && readable && (suggestion == null || index == PhotoEdits.ColorizeField);
 				var text = overridden ? "Reset to batch" : "Batch value";
 				if (link.Text != text)
 				{
@@ -1154,7 +1154,7 @@ namespace Velmevan.Media
 				lines.Add("Per-photo preview · " + PhotoFilter.Names[(int)effective.Kind]);
 			if (photo != null && photo.ImportError == null && effective.Kind == PhotoFilterKind.ColorFilm)
 				lines.Add(effective.Sample != null ? "Film base · Sampled"
-					: effective.UsesInversionFallback(photo) ? "Film base unavailable. Used simple inversion."
+					: effective.UsesInversionFallback(photo) ? Photos.FilmEstimateWarning
 						: "Film base · Automatic estimate");
 			// Filters are photo-specific. A photo override may intentionally
 			// differ from the batch/default source currently shown in the control.
@@ -1329,7 +1329,7 @@ namespace Velmevan.Media
 			// newer render or a cancel has replaced this one.
 			var cts = new CancellationTokenSource();
 			previewCancellation = cts;
-			Bitmap[] preview = null;
+			Bitmap[] images = null;
 			try
 			{
 				var inputSize = photo.Dimensions;
@@ -1337,7 +1337,7 @@ namespace Velmevan.Media
 				// current one.
 				var report = new Progress<string>(delegate(string message)
 				{ if (previewCancellation == cts && !cts.IsCancellationRequested) status.Text = message; });
-				preview = await Task.Run(delegate
+				images = await Task.Run(delegate
 				{
 					// Scale 0 means no AI step. Progress is reported only when colorizing, since
 					// that is where model messages come from.
@@ -1346,11 +1346,11 @@ namespace Velmevan.Media
 				});
 				if (previewCancellation != cts || IsDisposed) return;
 				// The third argument is true when a different photo is now shown.
-				this.preview.SetImages(preview[0], preview[1], !ReferenceEquals(previewPhoto, photo));
+				preview.SetImages(images[0], images[1], !ReferenceEquals(previewPhoto, photo));
 				previewPhoto = photo;
 				// The bitmaps now belong to the preview control; clearing the local keeps finally
 				// from disposing them.
-				preview = null;
+				images = null;
 			}
 			catch (OperationCanceledException) { }
 			catch (Exception ex)
@@ -1367,8 +1367,8 @@ namespace Velmevan.Media
 			finally
 			{
 				// Bitmaps from a render that was superseded or failed are disposed here.
-				if (preview != null)
-					foreach (var image in preview) image.Dispose();
+				if (images != null)
+					foreach (var image in images) image.Dispose();
 				// Only the render that is still current clears the loading state; an older one
 				// leaves the newer render's state alone.
 				if (previewCancellation == cts)

@@ -27,7 +27,7 @@ namespace Velmevan.Media
             {
                 var preview = workspace.File("filtered.png");
                 Photos.Render(photo, new PhotoEdits { Filter = current.Filter }, preview, token,
-                    "scale=w=144:h=108:force_original_aspect_ratio=decrease:flags=lanczos");
+                    Photos.ThumbnailScale);
                 // The bytes are read before the workspace is disposed, so the temporary file only
                 // has to last for this block.
                 return Suggest(System.IO.File.ReadAllBytes(preview), current);
@@ -41,10 +41,10 @@ namespace Velmevan.Media
         public static PhotoEdits Suggest(byte[] thumbnail, PhotoEdits current)
         {
             if (thumbnail == null) return null;
-            // red counts weighted brightness, minimum and maximum count each pixel's lowest and
+            // brightness counts weighted luma, minimum and maximum count each pixel's lowest and
             // highest channel, and saturation counts the gap between them; every index stays
             // within 0 to 255.
-            var red = new int[256]; var minimum = new int[256]; var maximum = new int[256]; var saturation = new int[256];
+            var brightness = new int[256]; var minimum = new int[256]; var maximum = new int[256]; var saturation = new int[256];
             var pixels = 0; int x, y;
             using (var stream = new System.IO.MemoryStream(thumbnail))
             using (var image = new Bitmap(stream))
@@ -57,17 +57,17 @@ namespace Velmevan.Media
                     var high = Math.Max(pixel.R, Math.Max(pixel.G, pixel.B));
                     // The weights 54, 183 and 19 sum to 256, so after adding 128 and shifting by 8
                     // the index is the rounded weighted mean. For white, (256·255+128)>>8 is 255.
-                    red[(54 * pixel.R + 183 * pixel.G + 19 * pixel.B + 128) >> 8]++;
+                    brightness[(54 * pixel.R + 183 * pixel.G + 19 * pixel.B + 128) >> 8]++;
                     minimum[low]++; maximum[high]++; saturation[high - low]++;
                     pixels++;
                 }
             }
             if (pixels == 0) return null;
-            var middle = Photos.Percentile(red, pixels, 0.50);
-            var shadows = Photos.Percentile(red, pixels, 0.05);
-            var highlights = Photos.Percentile(red, pixels, 0.95);
-            var deepHighlights = Photos.Percentile(red, pixels, 0.98);
-            var lowerMidtones = Photos.Percentile(red, pixels, 0.25);
+            var middle = Photos.Percentile(brightness, pixels, 0.50);
+            var shadows = Photos.Percentile(brightness, pixels, 0.05);
+            var highlights = Photos.Percentile(brightness, pixels, 0.95);
+            var deepHighlights = Photos.Percentile(brightness, pixels, 0.98);
+            var lowerMidtones = Photos.Percentile(brightness, pixels, 0.25);
             var channelHigh = Photos.Percentile(maximum, pixels, 0.99);
             var channelLow = Photos.Percentile(minimum, pixels, 0.01);
             var exposure = SuggestExposure(middle, lowerMidtones, highlights, channelHigh);
@@ -85,18 +85,18 @@ namespace Velmevan.Media
             {
                 // Takes the larger distance of the 1% lowest and 99% highest channel levels from
                 // mid-grey 127.5, so the contrast cap below keeps both extremes within 0–255.
-                var darkest = Math.Max(Math.Abs(channelLow * gain - 127.5), Math.Abs(channelHigh * gain - 127.5));
+                var farthest = Math.Max(Math.Abs(channelLow * gain - 127.5), Math.Abs(channelHigh * gain - 127.5));
                 // If the extreme level after gain is 250, its distance is 122.5 and the cap is
                 // 100·(127.5/122.5−1) ≈ 4.08, which rounds to 4.
-                contrast = Math.Min(contrast, Math.Max(0, 100 * (127.5 / Math.Max(1, darkest) - 1)));
+                contrast = Math.Min(contrast, Math.Max(0, 100 * (127.5 / Math.Max(1, farthest) - 1)));
             }
             contrast = Math.Round(contrast);
             // Projects the 98th-percentile brightness through the exposure gain and a contrast
             // stretch about 127.5.
-            var highlightDeviation = (deepHighlights * gain - 127.5) * (1 + contrast / 100) + 127.5;
+            var projectedHighlight = (deepHighlights * gain - 127.5) * (1 + contrast / 100) + 127.5;
             // Softening starts once that projected level passes 210. A projected 234 gives
             // (234−210)·1.25 = 30, and the value is capped at 45.
-            var highlightSoftening = Limit((highlightDeviation - 210) * 1.25, 0, 45);
+            var highlightSoftening = Limit((projectedHighlight - 210) * 1.25, 0, 45);
             var typicalSaturation = Photos.Percentile(saturation, pixels, 0.50);
             var richSaturation = Photos.Percentile(saturation, pixels, 0.90);
             // Nearly grey images, with a median saturation under 10, and images with a clipped
@@ -420,26 +420,26 @@ namespace Velmevan.Media
                         // These are the Lab f-values for X and Z, derived from the pixel's own Y
                         // f-value and the sampled chroma scaled by the blend. At full strength, a
                         // sampled 50 shifts the first value by 0.1.
-                        var naturalA = gray + colorBlend * sampledA / 500;
-                        var naturalB = gray - colorBlend * sampledB / 200;
+                        var fx = gray + colorBlend * sampledA / 500;
+                        var fz = gray - colorBlend * sampledB / 200;
                         // Below full strength, a pixel that already has colour keeps (1 − blend)
                         // of its own X and Z offset from grey; grey pixels take only the model's
                         // colour.
                         if (strength < 100 && (row[i] != row[i + 1] || row[i + 1] != row[i + 2]))
                         {
-                            var linearBlue = Linear[row[i + 2]];
+                            var linearRed = Linear[row[i + 2]];
                             var linearGreen = Linear[row[i + 1]];
-                            var linearRed = Linear[row[i]];
-                            var sourceX = 0.4124564 * linearBlue + 0.3575761 * linearGreen + 0.1804375 * linearRed;
-                            var sourceZ = 0.0193339 * linearBlue + 0.1191920 * linearGreen + 0.9503041 * linearRed;
-                            var sourceGray = Lab(sourceX / 0.95047);
-                            var sourceB = Lab(sourceZ / 1.08883);
-                            naturalA += (1 - colorBlend) * (sourceGray - gray);
-                            naturalB += (1 - colorBlend) * (sourceB - gray);
+                            var linearBlue = Linear[row[i]];
+                            var sourceX = 0.4124564 * linearRed + 0.3575761 * linearGreen + 0.1804375 * linearBlue;
+                            var sourceZ = 0.0193339 * linearRed + 0.1191920 * linearGreen + 0.9503041 * linearBlue;
+                            var sourceFx = Lab(sourceX / 0.95047);
+                            var sourceFz = Lab(sourceZ / 1.08883);
+                            fx += (1 - colorBlend) * (sourceFx - gray);
+                            fz += (1 - colorBlend) * (sourceFz - gray);
                         }
                         // Change chroma but deliberately keep luminance L = input Lab.
-                        var x0 = 0.95047 * FromLab(naturalA);
-                        var z0 = 1.08883 * FromLab(naturalB);
+                        var x0 = 0.95047 * FromLab(fx);
+                        var z0 = 1.08883 * FromLab(fz);
                         // Standard XYZ to linear sRGB matrix, using the original luminance as Y.
                         var red = 3.2404542 * x0 - 1.5371385 * luminance - 0.4985314 * z0;
                         var green = -0.9692660 * x0 + 1.8760108 * luminance + 0.0415560 * z0;
