@@ -35,13 +35,13 @@ namespace Velmevan.Media {
             button.Padding = new Padding(8, 3, 8, 3);
         }
         /// <summary>
-        /// UseMnemonic is off so an ampersand in text shows literally.
-        /// </summary>
-        /// <summary>
         /// Control.DeviceDpi where Windows Forms has it; Mono's lacks it, and 96 stands in there.
         /// </summary>
         public static int Dpi(Control control) { try { return DeviceDpi(control); } catch (MissingMethodException) { return 96; } }
         [MethodImpl(MethodImplOptions.NoInlining)] static int DeviceDpi(Control control) { return control.DeviceDpi; }
+        /// <summary>
+        /// UseMnemonic is off so an ampersand in text shows literally.
+        /// </summary>
         public static Label Label(string text = "") { return new Label { Text = text, AutoSize = true, UseMnemonic = false, ForeColor = Muted, Margin = new Padding(0, 5, 0, 5) }; }
     }
     sealed class FrameStepEventArgs : EventArgs {
