@@ -31,7 +31,7 @@ internal sealed partial class MainWindow : Form {  const string Mixed = "Various
  /// time and trim work guarded by it cannot overlap.
  /// </summary>
  readonly SemaphoreSlim trimGate = new(1, 1);
- VideoFrame? displayedFrame;
+ VideoFrame displayedFrame;
  int pendingFrameSteps;
  bool steppingFrames;
  /// <summary>
@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Form {  const string Mixed = "Various
  /// BatchEditing is true only when the first scope choice, "All unfinished files", is selected.
  /// Busy counts the photo editor's own work as well as conversion and import.
  /// </summary>
- CancellationTokenSource? previewCancel, batchCancel, importCancel; CancellationTokenSource lifetime = new(); bool loading, working, importing, closing, trimming, advancedOpen; int previewGeneration, completedInBatch, countInBatch, batchGeneration; Job? current; Stopwatch? batchTime; double batchFraction; string currentFile = "", progressText = ""; Preferences preferences; readonly ConversionSettings videoDefaults, audioDefaults; bool BatchEditing => scope.SelectedIndex == 0; bool Busy => working || importing || photoEditor.Busy; readonly Label noPreview=Theme.Label("Select a file to preview");
+ CancellationTokenSource previewCancel, batchCancel, importCancel; CancellationTokenSource lifetime = new(); bool loading, working, importing, closing, trimming, advancedOpen; int previewGeneration, completedInBatch, countInBatch, batchGeneration; Job current; Stopwatch batchTime; double batchFraction; string currentFile = "", progressText = ""; Preferences preferences; readonly ConversionSettings videoDefaults, audioDefaults; bool BatchEditing => scope.SelectedIndex == 0; bool Busy => working || importing || photoEditor.Busy; readonly Label noPreview=Theme.Label("Select a file to preview");
 
  Label formatLabel; Control audioFormatField; bool mainFormatIsVideo=true; Control qualityField, sizeHelp, videoField, dimensions, gifField, audioField, destinationRow, trimBody, aiField, strengthField, smoothingField, queueView, queueActions, resultCard, footer; TableLayoutPanel previewWorkspace, compactPreview, advancedFields, settingsFields, aiFields; FlowLayoutPanel transport; RowStyle footerSpace;
  readonly Label formatHelp = Theme.Label(""), trimFile = Theme.Label(""), clipLength = Theme.Label(""), audioHint = Theme.Label("");
