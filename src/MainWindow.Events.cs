@@ -68,14 +68,14 @@ namespace Velmevan.Media
             previewSurface.SizeChanged += delegate { playback.Resize(previewSurface); };
             // The frame buttons reuse the keyboard path through HandleTrimKey with the arrow key,
             // then await any frame step it started so the click handler ends with the step; the
-            // boundary buttons go to Run and Step as the I and O keys do.
+            // boundary buttons go to MarkBound and StepBound as the I and O keys do.
             previousFrame.Click += async delegate { if (HandleTrimKey(Keys.Left) && frameStepTask != null) await frameStepTask; };
             nextFrame.Click += async delegate { if (HandleTrimKey(Keys.Right) && frameStepTask != null) await frameStepTask; };
-            startEarlier.Click += async delegate { await Step(false, -1); };
-            startLater.Click += async delegate { await Step(false, 1); };
-            endEarlier.Click += async delegate { await Step(true, -1); };
-            endLater.Click += async delegate { await Step(true, 1); };
-            markStart.Click += delegate { Run(false); }; markEnd.Click += delegate { Run(true); };
+            startEarlier.Click += async delegate { await StepBound(false, -1); };
+            startLater.Click += async delegate { await StepBound(false, 1); };
+            endEarlier.Click += async delegate { await StepBound(true, -1); };
+            endLater.Click += async delegate { await StepBound(true, 1); };
+            markStart.Click += delegate { MarkBound(false); }; markEnd.Click += delegate { MarkBound(true); };
             playbackTimer.Tick += delegate { UpdatePlayback(); };
             trim.Click += delegate { SetTrimMode(true); };
             back.Click += delegate { SetTrimMode(false); };

@@ -74,7 +74,7 @@ namespace Velmevan.Media
             }
             if (trimming && mods == Keys.None && (code == Keys.I || code == Keys.O))
             {
-                Run(code == Keys.O);
+                MarkBound(code == Keys.O);
                 return true;
             }
             return false;

@@ -1,6 +1,6 @@
 /*
- * Drives trimming and batch conversion for the queued jobs. Run and Step both finish through
- * CommitTrim: Run takes the playback position or the frame on screen, while Step asks
+ * Drives trimming and batch conversion for the queued jobs. MarkBound and StepBound both finish
+ * through CommitTrim: MarkBound takes the playback position or the frame on screen, while StepBound asks
  * frameNavigator on a worker thread for the neighbouring frame boundary. Each await is followed by
  * a check that the same job is still current and still trimmable, because the user can change
  * things during the await. Convert works through the pending jobs one at a time. It shares
@@ -26,7 +26,7 @@ internal sealed partial class MainWindow : Form
 /// Sets the trim end when end is true, otherwise the trim start, and keeps the other bound where it
 /// is.
 /// </summary>
-async void Run(bool end)
+async void MarkBound(bool end)
 {
     if (markStart.Enabled)
     {
@@ -51,7 +51,7 @@ async void Run(bool end)
     }
 }
 
-async Task Step(bool end, int direction)
+async Task StepBound(bool end, int direction)
 {
     // This is a cheap early exit; the same conditions are checked again after the gate is
     // acquired.
