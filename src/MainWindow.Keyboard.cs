@@ -54,11 +54,11 @@ namespace Velmevan.Media
                 // Plain Left or Right on a video steps one frame and keeps the task in
                 // frameStepTask; Shift moves one second, and plain arrows on audio move 0.1 s.
                 // From position 10, Shift+Right seeks 11 and Right on audio seeks 10.1.
-                int rate = code == Keys.Left ? -1 : 1;
+                int direction = code == Keys.Left ? -1 : 1;
                 if ((mods & Keys.Shift) == 0 && current.Media.HasVideo)
-                    frameStepTask = StepFrames(rate);
+                    frameStepTask = StepFrames(direction);
                 else
-                    range.Seek(range.Position + rate * ((mods & Keys.Shift) != 0 ? 1 : .1));
+                    range.Seek(range.Position + direction * ((mods & Keys.Shift) != 0 ? 1 : .1));
                 return true;
             }
             if (code == Keys.Home || code == Keys.End)
