@@ -495,7 +495,7 @@ namespace Velmevan.Media {
         void PlayPreview() {
             if (!play.Enabled || playback.Running) return;
             try {
-                int frames = 65;
+                int volume = 65;
                 resumeAfterSeek = false; previewTimer.Stop();
                 if (previewCancel != null) previewCancel.Cancel();
                 previewGeneration++; pendingFrameSteps = 0; displayedFrame = null;
@@ -505,7 +505,7 @@ namespace Velmevan.Media {
                 previewCompleted = false;
                 // The player receives Settings.Copy() rather than the live settings object,
                 // together with the playhead and the surface size.
-                playback.Play(current.Media, current.Settings.Copy(), range.Position, frames, previewSurface.ClientSize);
+                playback.Play(current.Media, current.Settings.Copy(), range.Position, volume, previewSurface.ClientSize);
                 previewLabel.Text = "Starting preview…";
                 UpdateTransport(); UpdateTrimActions(); playbackTimer.Start();
             } catch (Exception e) { StopPlayback(); previewLabel.Text = e.Message; }
