@@ -150,9 +150,9 @@ namespace Velmevan.Media {
             targetMB.Enabled = size && target.CheckState != CheckState.Unchecked;
             qualityField.Visible = scoped.Any(settings => !settings.Lossless && settings.Format != "GIF");
             // Video fields need every job to produce video and at least one job with VideoAI off.
-            bool video_settings = video && scoped.Any(x=>x.VideoAI == VideoAI.Off); videoField.Visible = video_settings;
+            bool videoSettings = video && scoped.Any(x=>x.VideoAI == VideoAI.Off); videoField.Visible = videoSettings;
             // Width and height boxes appear only when every scoped job uses the Custom resolution.
-            dimensions.Visible = video_settings && scoped.All(settings => settings.Resolution == "Custom");
+            dimensions.Visible = videoSettings && scoped.All(settings => settings.Resolution == "Custom");
             gifField.Visible = gif;
             audioField.Visible = !BatchEditing && SingleSelection() && current.Settings.Format != "GIF" && current.Media.Audio.Count > 0;
             UpdateEffectsEditor(); audioHint.Visible = BatchEditing || !SingleSelection();
