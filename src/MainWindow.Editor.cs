@@ -428,8 +428,7 @@ namespace Velmevan.Media {
                     // Once the player attaches, the still picture is hidden so the surface shows
                     // the video.
                     if (!playback.Attached && playback.Attach(previewSurface)) {
-                        Control image = picture;
-                        image.Hide();
+                        picture.Hide();
                         UpdateTransport();
                     }
                     if (playback.Attached) SyncPreviewPosition();
