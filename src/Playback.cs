@@ -126,8 +126,8 @@ namespace Velmevan.Media {
             start.EnvironmentVariables["SDL_WINDOWS_DPI_AWARENESS"] = "system";
             start.EnvironmentVariables["SDL_WINDOWS_DPI_SCALING"] = "0";
             process = new Process { StartInfo = start };
-            process.ErrorDataReceived += delegate (object sender, DataReceivedEventArgs event_data) {
-                if (event_data.Data != null) ReadStatus(event_data.Data, media.StartTime);
+            process.ErrorDataReceived += delegate (object sender, DataReceivedEventArgs e) {
+                if (e.Data != null) ReadStatus(e.Data, media.StartTime);
             };
             try {
                 process.Start();
