@@ -48,7 +48,7 @@ namespace Velmevan.Media {
             if (mainFormatIsVideo != videoBatch) {
                 mainFormatIsVideo = videoBatch;
                 format.Items.Clear();
-                format.Items.AddRange((object[])(videoBatch ? ConversionSettings.Formats : ConversionSettings.AudioFormats));
+                format.Items.AddRange(videoBatch ? ConversionSettings.Formats : ConversionSettings.AudioFormats);
             }
             formatLabel.Text = format.AccessibleName = split ? "Video format" : "Format";
             Control formatControl = format.Parent;
@@ -301,7 +301,7 @@ namespace Velmevan.Media {
             // IssueField selects the control to mark. Size, audio and frame-rate problems mark the
             // advanced toggle while the advanced fields are collapsed, so the marker stays
             // visible.
-            Control target = invalid == null ? null : invalid.IssueField == "size" ? (advancedFields.Visible ? (Control)targetMB : advanced) : invalid.IssueField == "folder" ? saveMode : invalid.IssueField == "format" ? format : invalid.IssueField == "audio" ? (advancedFields.Visible ? (Control)audio : advanced) : invalid.IssueField == "video AI" ? (Control)videoAi : invalid.IssueField == "frame rate" ? (advancedFields.Visible ? (Control)smooth : (Control)advanced) : null;
+            Control target = invalid == null ? null : invalid.IssueField == "size" ? (advancedFields.Visible ? (Control)targetMB : advanced) : invalid.IssueField == "folder" ? saveMode : invalid.IssueField == "format" ? format : invalid.IssueField == "audio" ? (advancedFields.Visible ? (Control)audio : advanced) : invalid.IssueField == "video AI" ? videoAi : invalid.IssueField == "frame rate" ? (advancedFields.Visible ? (Control)smooth : advanced) : null;
             if (target != null) errors.SetError(target, invalid.SettingsError);
             if (current.IssueField == "time") {
                 clipLength.ForeColor = Color.Firebrick; clipLength.Text = current.SettingsError;
