@@ -51,7 +51,7 @@ namespace Velmevan.Media
             // Start and End both 0 mean the whole clip, so a cached FullClipFrames is reused; if
             // that cache is null, RetainedFrames is null too and counting goes on.
             bool fullClip = settings.Start == 0 && settings.End == 0;
-            job.RetainedFrames = fullClip ? job.FullClipFrames : (int?)null;
+            job.RetainedFrames = fullClip ? job.FullClipFrames : null;
             if (job.RetainedFrames != null)
                 return;
             // Linked to lifetime so that ending the window's lifetime also stops the count.
