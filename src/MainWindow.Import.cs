@@ -10,18 +10,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
-using System.Reflection.Emit;
-using System.Runtime.Versioning;
-using System.Web.Script.Serialization;
 namespace Velmevan.Media
 {
     internal sealed partial class MainWindow : Form

@@ -9,15 +9,11 @@
  */
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 namespace Velmevan.Media
 {
 internal sealed partial class MainWindow : Form
