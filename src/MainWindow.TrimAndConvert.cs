@@ -70,10 +70,10 @@ async Task StepBound(bool end, int direction)
             var found = end && direction < 0 ? frame : await Task.Run(() => frameNavigator.Resolve(job.Media, frame.Start, direction, 0, job.Media.Duration, lifetime.Token));
             if (ReferenceEquals(current, job) && !IsDisposed && trimming)
             {
-                // For example, a forward end step sets to to the next frame's End, and a start
-                // step in either direction sets from to the neighbour's Start.
-                double from = end ? start : found.Start, to = end ? direction < 0 ? frame.Start : found.End : stop;
-                CommitTrim(from, to, end ? to : from);
+                // For example, a forward end step sets finish to the next frame's End, and a start
+                // step in either direction sets begin to the neighbour's Start.
+                double begin = end ? start : found.Start, finish = end ? direction < 0 ? frame.Start : found.End : stop;
+                CommitTrim(begin, finish, end ? finish : begin);
             }
         }
     }
