@@ -274,14 +274,14 @@ namespace Velmevan.Media {
         /// </summary>
         private static void RunModel(List<string> arguments, string output,
             CancellationToken token, Action<string> status, bool forceCpu) {
-            string process = typeof(Program).Assembly.Location;
+            string executable = typeof(Program).Assembly.Location;
             status = status ?? (_ => {});
             if (forceCpu) {
                 status("Using CPU");
             } else {
                 try {
                     status("Trying DirectML");
-                    Tools.RunExecutable(process, arguments, token, status, 0, null, null);
+                    Tools.RunExecutable(executable, arguments, token, status, 0, null, null);
                     return;
                 } catch (ToolException) {
                     // Removes any partial output from the failed GPU run before the CPU run writes
@@ -294,7 +294,7 @@ namespace Velmevan.Media {
                 }
             }
             arguments[4] = "cpu";
-            try { Tools.RunExecutable(process, arguments, token, status, 0, null, null); }
+            try { Tools.RunExecutable(executable, arguments, token, status, 0, null, null); }
             catch (ToolException error) { throw new ToolException("AI processing failed on the CPU.", error.Details); }
         }
 
