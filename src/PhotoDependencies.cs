@@ -356,9 +356,9 @@ namespace Velmevan.Media {
             } else {
                 // -j asks for JSON output and -G1 prefixes each key with its group, giving keys
                 // such as "ExifIFD:DateTimeOriginal" that ReadTag looks up.
-                ToolResult proposed = Exif(new[] {"-j", "-G1", "-DateTimeOriginal",
+                ToolResult dates = Exif(new[] {"-j", "-G1", "-DateTimeOriginal",
                     "-OffsetTimeOriginal", "-SubSecTimeOriginal", "-Keys:CreationDate", source}, working, token);
-                var values = (object[])new JavaScriptSerializer().DeserializeObject(proposed.Output);
+                var values = (object[])new JavaScriptSerializer().DeserializeObject(dates.Output);
                 // Single requires exactly one JSON row, which matches the one source file passed.
                 var row = (Dictionary<string, object>)values.Single();
                 string captured = ReadTag(row, "ExifIFD:DateTimeOriginal", "XMP-exif:DateTimeOriginal", "Keys:CreationDate");
