@@ -109,7 +109,7 @@ namespace Velmevan.Media
                     if (jobs[i].State == "Done") { jobs.RemoveAt(i); grid.Rows.RemoveAt(i); }
                 loading = false; UpdateTabCounts(); LoadSelection();
                 status.Text = QueueStatus();
-                if (jobs.Count == 0) @add.Focus(); else grid.Focus();
+                if (jobs.Count == 0) add.Focus(); else grid.Focus();
             };
             retry.Click += delegate {
                 // Only failed or cancelled rows are passed to Edited; rows in other states are
@@ -366,7 +366,7 @@ namespace Velmevan.Media
             UpdateTabCounts();
             LoadSelection();
             status.Text = QueueStatus();
-            if (jobs.Count == 0) @add.Focus(); else grid.Focus();
+            if (jobs.Count == 0) add.Focus(); else grid.Focus();
         }
 
         void UpdateTabCounts()
