@@ -101,7 +101,7 @@ namespace Velmevan.Media {
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             var graphics = e.Graphics;
-            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            graphics.SmoothingMode = SmoothingMode.AntiAlias;
             var unit = Unit;
             TextRenderer.DrawText(graphics, "Preview range", Font, new Point((int)(10 * unit), 0), Theme.Muted);
             TextRenderer.DrawText(graphics, "Full source · drag start and end", Font, new Point((int)(10 * unit), (int)(52 * unit)), Theme.Muted);
