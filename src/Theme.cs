@@ -35,13 +35,13 @@ namespace Velmevan.Media {
             button.Padding = new Padding(8, 3, 8, 3);
         }
         /// <summary>
-        /// UseMnemonic is off so an ampersand in text shows literally.
-        /// </summary>
-        /// <summary>
         /// Control.DeviceDpi where Windows Forms has it; Mono's lacks it, and 96 stands in there.
         /// </summary>
         public static int Dpi(Control control) { try { return DeviceDpi(control); } catch (MissingMethodException) { return 96; } }
         [MethodImpl(MethodImplOptions.NoInlining)] static int DeviceDpi(Control control) { return control.DeviceDpi; }
+        /// <summary>
+        /// UseMnemonic is off so an ampersand in text shows literally.
+        /// </summary>
         public static Label Label(string text = "") { return new Label { Text = text, AutoSize = true, UseMnemonic = false, ForeColor = Muted, Margin = new Padding(0, 5, 0, 5) }; }
     }
     sealed class FrameStepEventArgs : EventArgs {
@@ -101,7 +101,7 @@ namespace Velmevan.Media {
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             var graphics = e.Graphics;
-            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            graphics.SmoothingMode = SmoothingMode.AntiAlias;
             var unit = Unit;
             TextRenderer.DrawText(graphics, "Preview range", Font, new Point((int)(10 * unit), 0), Theme.Muted);
             TextRenderer.DrawText(graphics, "Full source · drag start and end", Font, new Point((int)(10 * unit), (int)(52 * unit)), Theme.Muted);

@@ -10,18 +10,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
-using System.Reflection.Emit;
-using System.Runtime.Versioning;
-using System.Web.Script.Serialization;
 namespace Velmevan.Media
 {
     internal sealed partial class MainWindow : Form
@@ -51,7 +44,7 @@ namespace Velmevan.Media
             // Start and End both 0 mean the whole clip, so a cached FullClipFrames is reused; if
             // that cache is null, RetainedFrames is null too and counting goes on.
             bool fullClip = settings.Start == 0 && settings.End == 0;
-            job.RetainedFrames = fullClip ? job.FullClipFrames : (int?)null;
+            job.RetainedFrames = fullClip ? job.FullClipFrames : null;
             if (job.RetainedFrames != null)
                 return;
             // Linked to lifetime so that ending the window's lifetime also stops the count.

@@ -1,6 +1,6 @@
 /*
- * Drives trimming and batch conversion for the queued jobs. Run and Step both finish through
- * CommitTrim: Run takes the playback position or the frame on screen, while Step asks
+ * Drives trimming and batch conversion for the queued jobs. MarkBound and StepBound both finish
+ * through CommitTrim: MarkBound takes the playback position or the frame on screen, while StepBound asks
  * frameNavigator on a worker thread for the neighbouring frame boundary. Each await is followed by
  * a check that the same job is still current and still trimmable, because the user can change
  * things during the await. Convert works through the pending jobs one at a time. It shares
@@ -9,15 +9,11 @@
  */
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 namespace Velmevan.Media
 {
 internal sealed partial class MainWindow : Form
@@ -26,7 +22,7 @@ internal sealed partial class MainWindow : Form
 /// Sets the trim end when end is true, otherwise the trim start, and keeps the other bound where it
 /// is.
 /// </summary>
-async void Run(bool end)
+async void MarkBound(bool end)
 {
     if (markStart.Enabled)
     {
@@ -51,7 +47,7 @@ async void Run(bool end)
     }
 }
 
-async Task Step(bool end, int direction)
+async Task StepBound(bool end, int direction)
 {
     // This is a cheap early exit; the same conditions are checked again after the gate is
     // acquired.
@@ -74,10 +70,10 @@ async Task Step(bool end, int direction)
             var found = end && direction < 0 ? frame : await Task.Run(() => frameNavigator.Resolve(job.Media, frame.Start, direction, 0, job.Media.Duration, lifetime.Token));
             if (ReferenceEquals(current, job) && !IsDisposed && trimming)
             {
-                // For example, a forward end step sets to to the next frame's End, and a start
-                // step in either direction sets from to the neighbour's Start.
-                double from = end ? start : found.Start, to = end ? direction < 0 ? frame.Start : found.End : stop;
-                CommitTrim(from, to, end ? to : from);
+                // For example, a forward end step sets finish to the next frame's End, and a start
+                // step in either direction sets begin to the neighbour's Start.
+                double begin = end ? start : found.Start, finish = end ? direction < 0 ? frame.Start : found.End : stop;
+                CommitTrim(begin, finish, end ? finish : begin);
             }
         }
     }

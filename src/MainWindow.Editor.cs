@@ -48,7 +48,7 @@ namespace Velmevan.Media {
             if (mainFormatIsVideo != videoBatch) {
                 mainFormatIsVideo = videoBatch;
                 format.Items.Clear();
-                format.Items.AddRange((object[])(videoBatch ? ConversionSettings.Formats : ConversionSettings.AudioFormats));
+                format.Items.AddRange(videoBatch ? ConversionSettings.Formats : ConversionSettings.AudioFormats);
             }
             formatLabel.Text = format.AccessibleName = split ? "Video format" : "Format";
             Control formatControl = format.Parent;
@@ -150,9 +150,9 @@ namespace Velmevan.Media {
             targetMB.Enabled = size && target.CheckState != CheckState.Unchecked;
             qualityField.Visible = scoped.Any(settings => !settings.Lossless && settings.Format != "GIF");
             // Video fields need every job to produce video and at least one job with VideoAI off.
-            bool video_settings = video && scoped.Any(x=>x.VideoAI == VideoAI.Off); videoField.Visible = video_settings;
+            bool videoSettings = video && scoped.Any(x=>x.VideoAI == VideoAI.Off); videoField.Visible = videoSettings;
             // Width and height boxes appear only when every scoped job uses the Custom resolution.
-            dimensions.Visible = video_settings && scoped.All(settings => settings.Resolution == "Custom");
+            dimensions.Visible = videoSettings && scoped.All(settings => settings.Resolution == "Custom");
             gifField.Visible = gif;
             audioField.Visible = !BatchEditing && SingleSelection() && current.Settings.Format != "GIF" && current.Media.Audio.Count > 0;
             UpdateEffectsEditor(); audioHint.Visible = BatchEditing || !SingleSelection();
@@ -301,7 +301,7 @@ namespace Velmevan.Media {
             // IssueField selects the control to mark. Size, audio and frame-rate problems mark the
             // advanced toggle while the advanced fields are collapsed, so the marker stays
             // visible.
-            Control target = invalid == null ? null : invalid.IssueField == "size" ? (advancedFields.Visible ? (Control)targetMB : advanced) : invalid.IssueField == "folder" ? saveMode : invalid.IssueField == "format" ? format : invalid.IssueField == "audio" ? (advancedFields.Visible ? (Control)audio : advanced) : invalid.IssueField == "video AI" ? (Control)videoAi : invalid.IssueField == "frame rate" ? (advancedFields.Visible ? (Control)smooth : (Control)advanced) : null;
+            Control target = invalid == null ? null : invalid.IssueField == "size" ? (advancedFields.Visible ? (Control)targetMB : advanced) : invalid.IssueField == "folder" ? saveMode : invalid.IssueField == "format" ? format : invalid.IssueField == "audio" ? (advancedFields.Visible ? (Control)audio : advanced) : invalid.IssueField == "video AI" ? videoAi : invalid.IssueField == "frame rate" ? (advancedFields.Visible ? (Control)smooth : advanced) : null;
             if (target != null) errors.SetError(target, invalid.SettingsError);
             if (current.IssueField == "time") {
                 clipLength.ForeColor = Color.Firebrick; clipLength.Text = current.SettingsError;
@@ -428,8 +428,7 @@ namespace Velmevan.Media {
                     // Once the player attaches, the still picture is hidden so the surface shows
                     // the video.
                     if (!playback.Attached && playback.Attach(previewSurface)) {
-                        Control image = picture;
-                        image.Hide();
+                        picture.Hide();
                         UpdateTransport();
                     }
                     if (playback.Attached) SyncPreviewPosition();
@@ -495,7 +494,7 @@ namespace Velmevan.Media {
         void PlayPreview() {
             if (!play.Enabled || playback.Running) return;
             try {
-                int frames = 65;
+                int volume = 65;
                 resumeAfterSeek = false; previewTimer.Stop();
                 if (previewCancel != null) previewCancel.Cancel();
                 previewGeneration++; pendingFrameSteps = 0; displayedFrame = null;
@@ -505,7 +504,7 @@ namespace Velmevan.Media {
                 previewCompleted = false;
                 // The player receives Settings.Copy() rather than the live settings object,
                 // together with the playhead and the surface size.
-                playback.Play(current.Media, current.Settings.Copy(), range.Position, frames, previewSurface.ClientSize);
+                playback.Play(current.Media, current.Settings.Copy(), range.Position, volume, previewSurface.ClientSize);
                 previewLabel.Text = "Starting preview…";
                 UpdateTransport(); UpdateTrimActions(); playbackTimer.Start();
             } catch (Exception e) { StopPlayback(); previewLabel.Text = e.Message; }
