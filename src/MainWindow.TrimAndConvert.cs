@@ -1,7 +1,7 @@
 /*
  * Drives trimming and batch conversion for the queued jobs. MarkBound and StepBound both finish
- * through CommitTrim: MarkBound takes the playback position or the frame on screen, while StepBound asks
- * frameNavigator on a worker thread for the neighbouring frame boundary. Each await is followed by
+ * through CommitTrim: MarkBound takes the playback position or the frame on screen, while
+ * StepBound asks frameNavigator on a worker thread for the neighbouring frame boundary. Each await is followed by
  * a check that the same job is still current and still trimmable, because the user can change
  * things during the await. Convert works through the pending jobs one at a time. It shares
  * working, batchGeneration, batchCancel and the batch counters with the progress callbacks, and it
